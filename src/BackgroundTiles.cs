@@ -32,6 +32,7 @@ namespace NorvoRo
 		public static HttpClient webClient;
 
 		public string mtKey = "YOUR_MAPTILER_KEY";
+		public string m_tileServer = "https://api.maptiler.com";	// NORVORO_TILES replaces it
 
 		public BackgroundTiles()
 		{
@@ -41,6 +42,9 @@ namespace NorvoRo
 
 			m_badUrls = new ArrayList ();
 			m_pendingUrls = new ArrayList ();
+			string tiles = Environment.GetEnvironmentVariable ("NORVORO_TILES");
+			if (!String.IsNullOrEmpty (tiles))
+				m_tileServer = tiles;
 		}
 
 		// Return size of storage in use for cache tiles
@@ -295,9 +299,9 @@ namespace NorvoRo
 			// Zoom 17 and above uses hybrid JPEGs and lower zooms basic PNGs; getFileName must use
 			// the same 17 split or cache lookups miss.
 			if (zoom >= 17)
-				return "https://api.maptiler.com/maps/hybrid/256/" + zoom.ToString() + "/" + tileX.ToString() + "/" + tileY.ToString() + ".jpg?key=" + mtKey;
+				return m_tileServer + "/maps/hybrid/256/" + zoom.ToString() + "/" + tileX.ToString() + "/" + tileY.ToString() + ".jpg?key=" + mtKey;
 			else
-				return "https://api.maptiler.com/maps/basic/256/" + zoom.ToString() + "/" + tileX.ToString() + "/" + tileY.ToString() + ".png?key=" + mtKey;
+				return m_tileServer + "/maps/basic/256/" + zoom.ToString() + "/" + tileX.ToString() + "/" + tileY.ToString() + ".png?key=" + mtKey;
 		}
 
 		public string getFileName(int zoom, int tileX, int tileY)

@@ -10,6 +10,7 @@ using Newtonsoft.Json;
 using System.Xml.Serialization;
 using System.Collections;
 using MR.Gestures;
+using Label = Xamarin.Forms.Label;
 
 using Plugin.Connectivity;
 using Plugin.Media;
@@ -20,8 +21,6 @@ using System.IO.Compression;
 
 namespace NorvoRo
 {
-    public enum Product { DiamondMaps, Subsurface};
-
     public class dmApi
     {
         HttpClient m_client;
@@ -719,6 +718,13 @@ namespace NorvoRo
         public String success;
         public string err;
         public MapRecord[] maps;
+    }
+
+    // api result for getlayer: the layer's zip, relative to the server root
+    class DownloadLayerResponse
+    {
+        public string zipfile;
+        public string err;
     }
 
     class EditToolbar
