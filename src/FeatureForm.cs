@@ -498,6 +498,7 @@ namespace NorvoRo
             label.TextColor = Color.Black;
             label.BackgroundColor = FeatureForm.roColor;
             S.Children.Add(label);
+            parent.Children.Add(S);
         }
 
         public void Cancel() { }
@@ -582,6 +583,7 @@ namespace NorvoRo
             label.TextColor = Color.Black;
             label.BackgroundColor = FeatureForm.roColor;
             S.Children.Add(label);
+            parent.Children.Add(S);
 
         }
         public bool GetEdits(List<FormEdit> edits, bool isReEdit, bool isNewFtr, out string lockedValue) { lockedValue = null; return false; }

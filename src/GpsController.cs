@@ -377,7 +377,7 @@ namespace NorvoRo
 				m_mainPage.m_deviceSettings.gpsSource = NONE;
 			}
 			// may also get called without a device set if GPS is not selected and gps has never been activated
-			if (m_mainPage.m_deviceSettings.gpsSource != NONE && m_btDevice == null  && m_coreLocation == null) {
+			if (m_mainPage.m_deviceSettings.gpsSource != NONE && m_btDevice == null  && m_coreLocation == null && m_coreLocation2 == null) {
 				m_mainPage.m_deviceSettings.gpsSource = NONE;
             }
 

@@ -14,41 +14,15 @@ using SkiaSharp;
 
 namespace NorvoRo.ServerStub
 {
-    public class User
-    {
-        public string user;
-        public string password;
-        public int uid;
-        public int[] maps;
-    }
+    public class User { public string user; public string password; public int uid; public int[] maps; }
 
-    public class Feature
-    {
-        public int fid;
-        public JToken geom;
-        public List<string> values;
-    }
+    public class Feature { public int fid; public JToken geom; public List<string> values; }
 
-    public class EditRecord
-    {
-        public int fid;
-        public JToken geom;
-        public List<FieldEdit> edits;
-    }
+    public class EditRecord { public int fid; public JToken geom; public List<FieldEdit> edits; }
 
-    public class FieldEdit
-    {
-        public string fieldName;
-        public string value;
-    }
+    public class FieldEdit { public string fieldName; public string value; }
 
-    class Reply
-    {
-        public int status = 200;
-        public byte[] body;
-        public string type = "application/json";
-        public string cookie;
-    }
+    class Reply { public int status = 200; public byte[] body; public string type = "application/json"; public string cookie; }
 
     public class StubServer
     {
@@ -98,15 +72,8 @@ namespace NorvoRo.ServerStub
         void Handle(HttpListenerContext ctx)
         {
             Reply r;
-            try
-            {
-                r = Route(ctx.Request);
-            }
-            catch (Exception x)
-            {
-                r = Json(new { err = "Server error: " + x.Message });
-                r.status = 500;
-            }
+            try { r = Route(ctx.Request); }
+            catch (Exception x) { r = Json(new { err = "Server error: " + x.Message }); r.status = 500; }
             try
             {
                 var resp = ctx.Response;
@@ -152,16 +119,12 @@ namespace NorvoRo.ServerStub
             string path = Uri.UnescapeDataString(qi < 0 ? raw : raw.Substring(0, qi)).ToLowerInvariant();
             var q = ParseForm(qi < 0 ? "" : raw.Substring(qi + 1));
             string a = q.GetValueOrDefault("a", "").ToLowerInvariant();
-            byte[] body = null;
-            if (req.HasEntityBody)
-            {
-                var ms = new MemoryStream();
-                req.InputStream.CopyTo(ms);
-                body = ms.ToArray();
-            }
+            var ms = new MemoryStream();
+            req.InputStream.CopyTo(ms);
+            byte[] body = ms.ToArray();
 
             if (path.StartsWith("/maps/")) { return Tile(path); }
-            if (path == "/account.ashx" && a == "login") { return Login(body == null ? "" : Encoding.UTF8.GetString(body)); }
+            if (path == "/account.ashx" && a == "login") { return Login(Encoding.UTF8.GetString(body)); }
             if (path == "/offlinesync.ashx" && a == "ping") { return Ping(q); }
             // Documents are opened by address (thumbnails, the phone's browser), without the session.
             if (path == "/docs.ashx") { return Doc(QInt(q, "l"), Path.GetFileName(q.GetValueOrDefault("n", ""))); }
@@ -171,9 +134,6 @@ namespace NorvoRo.ServerStub
             lock (m_lock)
             {
                 if (c == null || !m_sessions.TryGetValue(c.Value, out uid)) { return Json(new { err = "Not logged in" }); }
-            }
-            lock (m_lock)
-            {
                 if (path == "/account.ashx" && a == "getusermaps") { return UserMaps(uid); }
                 if (path == "/offlinesync.ashx" && a == "getmap") { return GetMap(uid, QInt(q, "mid")); }
                 if (path == "/offlinesync.ashx" && a == "getlayer") { return GetLayer(uid, QInt(q, "lid")); }
@@ -201,11 +161,6 @@ namespace NorvoRo.ServerStub
             return JsonConvert.DeserializeObject<List<User>>(File.ReadAllText(Path.Combine(m_dir, "users.json")));
         }
 
-        User FindUser(int uid)
-        {
-            return Users().Find(u => u.uid == uid);
-        }
-
         Reply Login(string form)
         {
             var f = ParseForm(form);
@@ -213,14 +168,14 @@ namespace NorvoRo.ServerStub
             // The app shifts each password character up by one; shift it back.
             var pwd = new StringBuilder();
             foreach (char ch in f.GetValueOrDefault("p", "")) { pwd.Append((char)(ch - 1)); }
+            string sid = Guid.NewGuid().ToString("N");
             User u;
             lock (m_lock)
             {
                 u = Users().Find(x => x.user == user && x.password == pwd.ToString());
+                if (u == null) { return Json(new { err = "Invalid user name or password" }); }
+                m_sessions[sid] = u.uid;
             }
-            if (u == null) { return Json(new { err = "Invalid user name or password" }); }
-            string sid = Guid.NewGuid().ToString("N");
-            lock (m_lock) { m_sessions[sid] = u.uid; }
             Reply r = Json(new { success = "Logged in", uid = u.uid });
             r.cookie = sid;
             return r;
@@ -237,7 +192,7 @@ namespace NorvoRo.ServerStub
         // The map file of one of the user's maps, or null.
         JObject UserMap(int uid, int mid)
         {
-            User u = FindUser(uid);
+            User u = Users().Find(x => x.uid == uid);
             string file = Path.Combine(m_dir, "maps", mid + ".json");
             if (u == null || u.maps == null || Array.IndexOf(u.maps, mid) < 0 || !File.Exists(file)) { return null; }
             return JObject.Parse(File.ReadAllText(file));
@@ -246,7 +201,7 @@ namespace NorvoRo.ServerStub
         // The layer definition of one of the user's layers, or null.
         JObject UserLayer(int uid, int lid)
         {
-            User u = FindUser(uid);
+            User u = Users().Find(x => x.uid == uid);
             if (u == null || u.maps == null) { return null; }
             foreach (int mid in u.maps)
             {
@@ -263,7 +218,7 @@ namespace NorvoRo.ServerStub
         Reply UserMaps(int uid)
         {
             var maps = new JArray();
-            foreach (int mid in FindUser(uid)?.maps ?? new int[0])
+            foreach (int mid in Users().Find(x => x.uid == uid)?.maps ?? new int[0])
             {
                 JObject m = UserMap(uid, mid);
                 if (m != null) { maps.Add(m["map"]); }
@@ -314,7 +269,7 @@ namespace NorvoRo.ServerStub
             List<EditRecord> recs;
             try
             {
-                recs = JsonConvert.DeserializeObject<List<EditRecord>>(Encoding.UTF8.GetString(body ?? new byte[0]));
+                recs = JsonConvert.DeserializeObject<List<EditRecord>>(Encoding.UTF8.GetString(body));
             }
             catch (Exception x)
             {
@@ -384,7 +339,7 @@ namespace NorvoRo.ServerStub
         Reply Upload(int uid, int lid, string name, byte[] body)
         {
             if (UserLayer(uid, lid) == null) { return Json(new { err = "No such layer" }); }
-            if (name.Length == 0 || body == null) { return Json(new { err = "No document" }); }
+            if (name.Length == 0 || body.Length == 0) { return Json(new { err = "No document" }); }
             string dir = Path.Combine(m_dir, "docs", lid.ToString());
             Directory.CreateDirectory(dir);
             File.WriteAllBytes(Path.Combine(dir, name), body);
@@ -397,7 +352,8 @@ namespace NorvoRo.ServerStub
             string thumbOf = name.EndsWith(".thumb.jpg") ? file.Substring(0, file.Length - 10) : null;
             if (name.Length > 0 && File.Exists(file))
             {
-                return new Reply { body = File.ReadAllBytes(file), type = ContentType(name) };
+                string ext = Path.GetExtension(name).ToLowerInvariant();
+                return new Reply { body = File.ReadAllBytes(file), type = ext == ".png" ? "image/png" : ext == ".jpg" || ext == ".jpeg" ? "image/jpeg" : "application/octet-stream" };
             }
             if (thumbOf == null || !File.Exists(thumbOf)) { return NotFound("Document"); }
             using (SKBitmap bmp = SKBitmap.Decode(thumbOf))
@@ -410,18 +366,6 @@ namespace NorvoRo.ServerStub
                 {
                     return new Reply { body = img.Encode(SKEncodedImageFormat.Jpeg, 80).ToArray(), type = "image/jpeg" };
                 }
-            }
-        }
-
-        static string ContentType(string name)
-        {
-            switch (Path.GetExtension(name).ToLowerInvariant())
-            {
-                case ".jpg": case ".jpeg": return "image/jpeg";
-                case ".png": return "image/png";
-                case ".pdf": return "application/pdf";
-                case ".txt": return "text/plain";
-                default: return "application/octet-stream";
             }
         }
 

@@ -1,0 +1,360 @@
+// Phone stand-in: hosts the app on the Linux stand-in platform, lays the page out on a 480x800
+// screen and takes touches as typed commands (tap, tapmap, pick, type, pan, zoom, answer, wait,
+// screen). Usable from tests in the same process.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using MR.Gestures;
+using SkiaSharp;
+using SkiaSharp.Views.Forms;
+using Xamarin.Forms;
+using Xamarin.Forms.Internals;
+using Button = Xamarin.Forms.Button;
+using Image = Xamarin.Forms.Image;
+using Label = Xamarin.Forms.Label;
+
+namespace NorvoRo.Phone
+{
+    public static class PhoneHost
+    {
+        public const double Width = 480, Height = 800;
+
+        static UiThread m_ui;
+        static StringBuilder m_output = new StringBuilder();
+        static bool m_answer = true;    // answer to the next alert
+
+        /// <summary>
+        /// Appends a line to the output the next Launch/Do returns.
+        /// </summary>
+        public static void Print(string line)
+        {
+            lock (m_output)
+                m_output.AppendLine(line);
+        }
+
+        static string TakeOutput()
+        {
+            lock (m_output)
+            {
+                string s = m_output.ToString();
+                m_output.Clear();
+                return s;
+            }
+        }
+
+        /// <summary>
+        /// Sets up the platform on its UI thread; once per process.
+        /// </summary>
+        public static void Start()
+        {
+            if (m_ui != null)
+                return;
+            m_ui = new UiThread();
+            m_ui.Invoke(() =>
+            {
+                Device.PlatformServices = new PlatformServices(m_ui);
+                Device.Info = new PhoneDeviceInfo();
+                DependencyService.Register<ISystemResourcesProvider, SystemResources>();
+                DependencyService.Register<iMiscInfo, MiscInfo>();
+                DependencyService.Register<iLocationService, LocationService>();
+                DependencyService.Register<BtGpsDevice, BtGps>();
+                DependencyService.Register<RadioDetectionListener, RadioDetection>();
+                MessagingCenter.Subscribe<Page, AlertArguments>(m_output, Page.AlertSignalName, (page, args) =>
+                {
+                    string buttons = String.Join("/", new string[] { args.Accept, args.Cancel }.Where(b => b != null));
+                    Print("ALERT " + args.Title + ": " + args.Message + " [" + buttons + "]");
+                    args.SetResult(m_answer);
+                    m_answer = true;
+                });
+            });
+        }
+
+        /// <summary>
+        /// Starts a new App, lays its page out and returns what was printed.
+        /// </summary>
+        public static string Launch()
+        {
+            m_ui.Invoke(() =>
+            {
+                var app = new App();
+                Application.SetCurrentApplication(app);
+                app.SendStart();
+                LayoutPage();
+            });
+            m_ui.Settle();
+            return TakeOutput();
+        }
+
+        /// <summary>
+        /// Runs one command on the UI thread, lets the UI settle and returns what was printed.
+        /// </summary>
+        public static string Do(string commandLine)
+        {
+            string[] words = commandLine.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (words.Length == 0)
+                return TakeOutput();
+            string rest = String.Join(" ", words.Skip(1));
+            if (words[0] == "wait" && words.Length == 2 && double.TryParse(words[1], NumberStyles.Float, CultureInfo.InvariantCulture, out double seconds))
+            {
+                Thread.Sleep(TimeSpan.FromSeconds(seconds));
+            }
+            else
+            {
+                m_ui.Invoke(() =>
+                {
+                    LayoutPage();
+                    try
+                    {
+                        Run(words[0], words.Skip(1).ToArray(), rest);
+                    }
+                    catch (FormatException)
+                    {
+                        Print("ERROR bad numbers: " + commandLine);
+                    }
+                });
+            }
+            m_ui.Settle();
+            return TakeOutput();
+        }
+
+        static void Run(string cmd, string[] args, string rest)
+        {
+            Page page = Application.Current.MainPage;
+            switch (cmd)
+            {
+                case "tap":
+                    Tap(rest);
+                    break;
+                case "tapmap":
+                    if (args.Length != 2)
+                        goto default;
+                    MainPage.Current.m_view.scale(Num(args[1]), Num(args[0]), out int x, out int y);
+                    MainPage.Current.m_mapTouch.RaiseTapped(new TapEventArgs(new Point(x, y)));
+                    break;
+                case "pick":
+                    Picker picker = Visible().OfType<Picker>().FirstOrDefault(p => p.Items.Contains(rest));
+                    if (picker == null)
+                        Print("ERROR no picker holds " + rest);
+                    else
+                        picker.SelectedItem = rest;
+                    break;
+                case "type":
+                    TypeText(args.Length > 0 ? args[0] : "", String.Join(" ", args.Skip(1)));
+                    break;
+                case "pan":
+                    if (args.Length != 2)
+                        goto default;
+                    Point delta = new Point(Num(args[0]), Num(args[1]));
+                    MainPage.Current.m_mapTouch.RaisePanning(new PanEventArgs { DeltaDistance = delta, TotalDistance = delta, Center = new Point(Width / 2, Height / 2) });
+                    break;
+                case "zoom":
+                    if (args.Length != 1)
+                        goto default;
+                    double f = Num(args[0]);
+                    MainPage.Current.m_mapTouch.RaisePinching(new PinchEventArgs { DeltaScale = f, TotalScale = f, Center = new Point(Width / 2, Height / 2) });
+                    break;
+                case "answer":
+                    if (rest != "yes" && rest != "no")
+                        goto default;
+                    m_answer = rest == "yes";
+                    break;
+                case "screen":
+                    Screen();
+                    break;
+                default:
+                    Print("ERROR unknown command: " + cmd + " " + rest);
+                    break;
+            }
+        }
+
+        static double Num(string s)
+        {
+            return double.Parse(s, NumberStyles.Float, CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>
+        /// Sets IsPlatformEnabled on the page tree and lays it out on the screen.
+        /// </summary>
+        static void LayoutPage()
+        {
+            Page page = Application.Current?.MainPage;
+            if (page == null)
+                return;
+            foreach (VisualElement ve in Tree(page).OfType<VisualElement>())
+                ve.IsPlatformEnabled = true;
+            page.Layout(new Rectangle(0, 0, Width, Height));
+            page.ForceLayout();
+            foreach (Layout layout in Tree(page).OfType<Layout>())
+                layout.ForceLayout();
+        }
+
+        /// <summary>
+        /// The elements of the page in tree order.
+        /// </summary>
+        static IEnumerable<Element> Tree(Element e)
+        {
+            yield return e;
+            foreach (Element child in ((IElementController)e).LogicalChildren.ToList())
+                foreach (Element d in Tree(child))
+                    yield return d;
+        }
+
+        static bool IsVisible(Element e)
+        {
+            for (; e != null; e = e.Parent)
+                if (e is VisualElement ve && !ve.IsVisible)
+                    return false;
+            return true;
+        }
+
+        static IEnumerable<Element> Visible()
+        {
+            return Tree(Application.Current.MainPage).Where(IsVisible);
+        }
+
+        /// <summary>
+        /// Top left corner of e on the screen.
+        /// </summary>
+        static Point ScreenPos(VisualElement e)
+        {
+            double x = 0, y = 0;
+            for (Element p = e; p is VisualElement v && !(p is Page); p = p.Parent)
+            {
+                x += v.X + v.TranslationX;
+                y += v.Y + v.TranslationY;
+                if (p.Parent is ScrollView sv)
+                {
+                    x -= sv.ScrollX;
+                    y -= sv.ScrollY;
+                }
+            }
+            return new Point(x, y);
+        }
+
+        /// <summary>
+        /// The text a user sees on e (null when it shows none).
+        /// </summary>
+        static string TextOf(Element e)
+        {
+            switch (e)
+            {
+                case Label l: return l.Text ?? l.FormattedText?.ToString();
+                case Button b: return b.Text;
+                case Entry en: return en.Text;
+                case Editor ed: return ed.Text;
+                case Picker p: return p.SelectedItem?.ToString();
+                case Image i:
+                    if (i.Source is FileImageSource fs)
+                        return Path.GetFileName(fs.File);
+                    if (i.Source is UriImageSource us)
+                    {
+                        string u = us.Uri.ToString();
+                        return Uri.UnescapeDataString(u.Substring(u.LastIndexOfAny(new char[] { '/', '=' }) + 1));
+                    }
+                    return null;
+            }
+            return null;
+        }
+
+        static void Tap(string text)
+        {
+            int n = 1;
+            var found = Visible().Where(e => (e is Label || e is Button || e is Image) && TextOf(e)?.Trim() == text).ToList();
+            int space = text.LastIndexOf(' ');
+            if (found.Count == 0 && space > 0 && int.TryParse(text.Substring(space + 1), out n))
+            {
+                text = text.Substring(0, space);
+                found = Visible().Where(e => (e is Label || e is Button || e is Image) && TextOf(e)?.Trim() == text).ToList();
+            }
+            if (found.Count < n || n < 1)
+            {
+                Print("ERROR not found: " + text + (n > 1 ? " " + n : ""));
+                return;
+            }
+            VisualElement target = (VisualElement)found[n - 1];
+            Point pos = ScreenPos(target);
+            Point centre = new Point(pos.X + target.Width / 2, pos.Y + target.Height / 2);
+            for (Element e = target; e != null; e = e.Parent)
+            {
+                if (e is VisualElement ve && !ve.IsEnabled)
+                    break;
+                if (e is IGestureAware g)
+                {
+                    Point origin = ScreenPos((VisualElement)e);
+                    g.RaiseTapped(new TapEventArgs(new Point(centre.X - origin.X, centre.Y - origin.Y)));
+                    return;
+                }
+                if (e is Button b)
+                {
+                    b.SendClicked();
+                    return;
+                }
+            }
+            Print("ERROR not tappable: " + text);
+        }
+
+        static void TypeText(string field, string text)
+        {
+            bool afterLabel = false;
+            foreach (Element e in Visible())
+            {
+                if (e is Label && TextOf(e)?.Trim() == field)
+                    afterLabel = true;
+                if ((e is Entry en && (afterLabel || en.Placeholder == field)) || (e is Editor && afterLabel))
+                {
+                    if (e is Entry entry)
+                        entry.Text = text;
+                    else
+                        ((Editor)e).Text = text;
+                    return;
+                }
+            }
+            Print("ERROR no field: " + field);
+        }
+
+        /// <summary>
+        /// Prints the visible texts top to bottom and writes the canvases to a PNG.
+        /// </summary>
+        static void Screen()
+        {
+            var items = new List<Tuple<Point, string>>();
+            var canvases = new List<SKCanvasView>();
+            foreach (Element e in Visible())
+            {
+                if (e is SKCanvasView cv)
+                    canvases.Add(cv);
+                string text = TextOf(e);
+                if (String.IsNullOrEmpty(text))
+                    continue;
+                if (e is Image)
+                    text = "[" + text + "]";
+                items.Add(Tuple.Create(ScreenPos((VisualElement)e), text.Replace("\r\n", "\n").Replace("\n", " | ")));
+            }
+            foreach (var item in items.OrderBy(i => Math.Round(i.Item1.Y)).ThenBy(i => i.Item1.X))
+                Print(item.Item2);
+
+            string path = Path.GetFullPath(Environment.GetEnvironmentVariable("NORVORO_SCREEN_PNG") ?? "screen.png");
+            using (var surface = SKSurface.Create(new SKImageInfo((int)Width, (int)Height)))
+            {
+                surface.Canvas.Clear(SKColors.White);
+                foreach (SKCanvasView cv in canvases)
+                {
+                    cv.InvalidateSurface();
+                    if (cv.Snapshot == null)
+                        continue;
+                    Point pos = ScreenPos(cv);
+                    surface.Canvas.DrawImage(cv.Snapshot, new SKRect((float)pos.X, (float)pos.Y, (float)(pos.X + cv.Width), (float)(pos.Y + cv.Height)));
+                }
+                using (var image = surface.Snapshot())
+                using (var data = image.Encode(SKEncodedImageFormat.Png, 100))
+                using (var file = File.Create(path))
+                    data.SaveTo(file);
+            }
+            Print("PNG " + path);
+        }
+    }
+}
