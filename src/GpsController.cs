@@ -363,7 +363,8 @@ namespace NorvoRo
 					return true;
 				} else {
 					// failed - tell user and return with setup form open to try again
-					showGpsMessage(m_btDevice.GetLastError(), false);
+					lastError = m_btDevice.GetLastError();
+					showGpsMessage(lastError, false);
 					return false;
 				}
 			}

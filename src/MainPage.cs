@@ -438,16 +438,39 @@ namespace NorvoRo
             {
                 m_menuTitleRow.Children.Add(headerItem);
             }
+            if (m_menuBody.Content != form)
+            {
+                hideAll(m_menuBody.Content);
+            }
             m_menuBody.Content = form;
             m_backForm = backForm;
             m_menuForm.IsVisible = true;
         }
 
+        /// <summary>
+        /// Hides the form and each of its elements, so status timers that watch a label stop.
+        /// </summary>
         public void CloseMenuForm()
         {
+            hideAll(m_menuBody.Content);
             m_menuForm.IsVisible = false;
             m_menuBody.Content = null;
             queDelayedRedraw();
+        }
+
+        static void hideAll(View view)
+        {
+            if (view is Layout<View>)
+            {
+                foreach (View child in ((Layout<View>)view).Children)
+                {
+                    hideAll(child);
+                }
+            }
+            if (view != null)
+            {
+                view.IsVisible = false;
+            }
         }
 
         public void GoBack()

@@ -43,7 +43,7 @@ namespace Plugin.Media
 
         static string PicturesFolder()
         {
-            string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Pictures");
+            string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "Pictures");
             Directory.CreateDirectory(dir);
             return dir;
         }

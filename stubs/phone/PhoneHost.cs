@@ -54,6 +54,8 @@ namespace NorvoRo.Phone
             if (m_ui != null)
                 return;
             m_ui = new UiThread();
+            // the app's data folder exists on a phone
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
             m_ui.Invoke(() =>
             {
                 Device.PlatformServices = new PlatformServices(m_ui);
@@ -94,7 +96,7 @@ namespace NorvoRo.Phone
         /// </summary>
         public static string Do(string commandLine)
         {
-            string[] words = commandLine.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            string[] words = Words(commandLine);
             if (words.Length == 0)
                 return TakeOutput();
             string rest = String.Join(" ", words.Skip(1));
@@ -123,11 +125,10 @@ namespace NorvoRo.Phone
 
         static void Run(string cmd, string[] args, string rest)
         {
-            Page page = Application.Current.MainPage;
             switch (cmd)
             {
                 case "tap":
-                    Tap(rest);
+                    Tap(args);
                     break;
                 case "tapmap":
                     if (args.Length != 2)
@@ -143,7 +144,7 @@ namespace NorvoRo.Phone
                         picker.SelectedItem = rest;
                     break;
                 case "type":
-                    TypeText(args.Length > 0 ? args[0] : "", String.Join(" ", args.Skip(1)));
+                    TypeText(args);
                     break;
                 case "pan":
                     if (args.Length != 2)
@@ -169,6 +170,23 @@ namespace NorvoRo.Phone
                     Print("ERROR unknown command: " + cmd + " " + rest);
                     break;
             }
+        }
+
+        /// <summary>
+        /// The words of a command line; a "quoted text" is one word.
+        /// </summary>
+        static string[] Words(string line)
+        {
+            var words = new List<string>();
+            string[] parts = line.Split('"');
+            for (int i = 0; i < parts.Length; i++)
+            {
+                if (i % 2 == 1)
+                    words.Add(parts[i]);
+                else
+                    words.AddRange(parts[i].Split(' ', StringSplitOptions.RemoveEmptyEntries));
+            }
+            return words.ToArray();
         }
 
         static double Num(string s)
@@ -260,19 +278,25 @@ namespace NorvoRo.Phone
             return null;
         }
 
-        static void Tap(string text)
+        static bool Matches(Element e, string text)
+        {
+            string t = TextOf(e);
+            return t != null && (t == text || t.Trim() == text.Trim());
+        }
+
+        static void Tap(string[] args)
         {
             int n = 1;
-            var found = Visible().Where(e => (e is Label || e is Button || e is Image) && TextOf(e)?.Trim() == text).ToList();
-            int space = text.LastIndexOf(' ');
-            if (found.Count == 0 && space > 0 && int.TryParse(text.Substring(space + 1), out n))
+            string text = String.Join(" ", args);
+            var found = Visible().Where(e => (e is Label || e is Button || e is Image) && Matches(e, text)).ToList();
+            if (found.Count == 0 && args.Length > 1 && int.TryParse(args[args.Length - 1], out n))
             {
-                text = text.Substring(0, space);
-                found = Visible().Where(e => (e is Label || e is Button || e is Image) && TextOf(e)?.Trim() == text).ToList();
+                text = String.Join(" ", args.Take(args.Length - 1));
+                found = Visible().Where(e => (e is Label || e is Button || e is Image) && Matches(e, text)).ToList();
             }
             if (found.Count < n || n < 1)
             {
-                Print("ERROR not found: " + text + (n > 1 ? " " + n : ""));
+                Print("ERROR not found: " + String.Join(" ", args));
                 return;
             }
             VisualElement target = (VisualElement)found[n - 1];
@@ -297,23 +321,31 @@ namespace NorvoRo.Phone
             Print("ERROR not tappable: " + text);
         }
 
-        static void TypeText(string field, string text)
+        /// <summary>
+        /// FIELD is the longest run of leading words naming a label or an entry's placeholder.
+        /// </summary>
+        static void TypeText(string[] args)
         {
-            bool afterLabel = false;
-            foreach (Element e in Visible())
+            for (int k = args.Length; k >= 1; k--)
             {
-                if (e is Label && TextOf(e)?.Trim() == field)
-                    afterLabel = true;
-                if ((e is Entry en && (afterLabel || en.Placeholder == field)) || (e is Editor && afterLabel))
+                string field = String.Join(" ", args.Take(k));
+                string text = String.Join(" ", args.Skip(k));
+                bool afterLabel = false;
+                foreach (Element e in Visible())
                 {
-                    if (e is Entry entry)
-                        entry.Text = text;
-                    else
-                        ((Editor)e).Text = text;
-                    return;
+                    if (e is Label && Matches(e, field))
+                        afterLabel = true;
+                    if ((e is Entry en && (afterLabel || en.Placeholder == field)) || (e is Editor && afterLabel))
+                    {
+                        if (e is Entry entry)
+                            entry.Text = text;
+                        else
+                            ((Editor)e).Text = text;
+                        return;
+                    }
                 }
             }
-            Print("ERROR no field: " + field);
+            Print("ERROR no field: " + String.Join(" ", args));
         }
 
         /// <summary>

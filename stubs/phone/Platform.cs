@@ -244,7 +244,7 @@ namespace NorvoRo.Phone
             return new System.Net.Http.HttpClient().GetStreamAsync(uri, cancellationToken);
         }
 
-        public IIsolatedStorageFile GetUserStoreForApplication() { throw new NotSupportedException(); }
+        public IIsolatedStorageFile GetUserStoreForApplication() { return new IsolatedStore(); }
 
         public void QuitApplication() { }
     }
@@ -268,6 +268,31 @@ namespace NorvoRo.Phone
         {
             m_timer?.Dispose();
             m_timer = null;
+        }
+    }
+
+    /// <summary>
+    /// The app's private store (Xamarin.Forms keeps its image cache there): a folder in the temp folder.
+    /// </summary>
+    public class IsolatedStore : IIsolatedStorageFile
+    {
+        string m_root = Path.Combine(Path.GetTempPath(), "norvoro-store");
+
+        string Full(string path) { return Path.Combine(m_root, path); }
+
+        public Task CreateDirectoryAsync(string path) { Directory.CreateDirectory(Full(path)); return Task.CompletedTask; }
+        public Task<bool> GetDirectoryExistsAsync(string path) { return Task.FromResult(Directory.Exists(Full(path))); }
+        public Task<bool> GetFileExistsAsync(string path) { return Task.FromResult(File.Exists(Full(path))); }
+        public Task<DateTimeOffset> GetLastWriteTimeAsync(string path) { return Task.FromResult(new DateTimeOffset(File.GetLastWriteTime(Full(path)))); }
+
+        public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access)
+        {
+            return Task.FromResult<Stream>(new FileStream(Full(path), mode, access));
+        }
+
+        public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access, FileShare share)
+        {
+            return Task.FromResult<Stream>(new FileStream(Full(path), mode, access, share));
         }
     }
 
