@@ -229,9 +229,29 @@ namespace NorvoRo.Phone
             return true;
         }
 
+        /// <summary>
+        /// The visible elements in tree order, less those under a later element with a background.
+        /// </summary>
         static IEnumerable<Element> Visible()
         {
-            return Tree(Application.Current.MainPage).Where(IsVisible);
+            var shown = Tree(Application.Current.MainPage).Where(IsVisible).ToList();
+            var covers = shown.OfType<VisualElement>().Where(c => c.BackgroundColor.A > 0.5 && !(c is Page)).ToList();
+            return shown.Where((e, i) => !(e is VisualElement ve) || !covers.Any(c => shown.IndexOf(c) > i && !IsInside(c, e) && !IsInside(e, c) && Covers(c, ve)));
+        }
+
+        static bool IsInside(Element e, Element ancestor)
+        {
+            for (; e != null; e = e.Parent)
+                if (e == ancestor)
+                    return true;
+            return false;
+        }
+
+        static bool Covers(VisualElement c, VisualElement e)
+        {
+            Point p = ScreenPos(e), q = ScreenPos(c);
+            double x = p.X + e.Width / 2, y = p.Y + e.Height / 2;
+            return x >= q.X && x <= q.X + c.Width && y >= q.Y && y <= q.Y + c.Height;
         }
 
         /// <summary>
@@ -262,9 +282,9 @@ namespace NorvoRo.Phone
             {
                 case Label l: return l.Text ?? l.FormattedText?.ToString();
                 case Button b: return b.Text;
-                case Entry en: return en.Text;
+                case Entry en: return en.IsPassword && !String.IsNullOrEmpty(en.Text) ? new string('*', en.Text.Length) : en.Text;
                 case Editor ed: return ed.Text;
-                case Picker p: return p.SelectedItem?.ToString();
+                case Picker p: return p.SelectedItem?.ToString() ?? p.Title;
                 case Image i:
                     if (i.Source is FileImageSource fs)
                         return Path.GetFileName(fs.File);
@@ -355,10 +375,9 @@ namespace NorvoRo.Phone
         {
             var items = new List<Tuple<Point, string>>();
             var canvases = new List<SKCanvasView>();
+            canvases.AddRange(Tree(Application.Current.MainPage).Where(IsVisible).OfType<SKCanvasView>());
             foreach (Element e in Visible())
             {
-                if (e is SKCanvasView cv)
-                    canvases.Add(cv);
                 string text = TextOf(e);
                 if (String.IsNullOrEmpty(text))
                     continue;
