@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Newtonsoft.Json;
 using SkiaSharp;
 
@@ -194,7 +195,7 @@ namespace NorvoRo
             haloPen.StrokeWidth = (float)(3.0 * view.scaleFactor);
 
             LatLonBox extents = view.GetExtents();
-            foreach (FeatureRec f in m_ftrs.GetAll())
+            foreach (FeatureRec f in GetFeatures())
             {
                 PtsEnt e = f.ent as PtsEnt;
                 if (e == null || !e.overlaps(extents))
@@ -202,17 +203,34 @@ namespace NorvoRo
                     continue;
                 }
                 e.draw(view, canvas, paint);
-                string label = f.getFieldText(0);
-                if (label.Length == 0)
+                view.scale(e.getRepresentativePoint(), out int x, out int y);
+                drawLabel(canvas, f.getFieldText(0), textPen, haloPen, x + (int)(9 * view.scaleFactor), y, 0.0);
+            }
+        }
+
+        /// <summary>
+        /// The features, a pending new one with its pending values (notes and attachments aside)
+        /// as its record.
+        /// </summary>
+        public List<FeatureRec> GetFeatures()
+        {
+            List<FeatureRec> all = m_ftrs.GetAll();
+            foreach (FeatureRec f in all)
+            {
+                if (f.fid < 0)
                 {
+                    f.values = new string[fields.Count == 0 ? 0 : fields.Max(fd => fd.physicalOrder) + 1];
                     foreach (FormEdit fe in GetFormEdits(f.fid))
                     {
-                        if (m_sortedFields.Count > 0 && String.Compare(fe.fieldName, ((FieldDef)m_sortedFields[0]).name, true) == 0) label = fe.value;
+                        FieldDef fd = fields.Find(d => String.Compare(d.name, fe.fieldName, true) == 0);
+                        if (fd != null && fe.value != null && !fe.value.StartsWith("{+}"))
+                        {
+                            f.values[fd.physicalOrder] = fe.value;
+                        }
                     }
                 }
-                view.scale(e.getRepresentativePoint(), out int x, out int y);
-                drawLabel(canvas, label, textPen, haloPen, x + (int)(9 * view.scaleFactor), y, 0.0);
             }
+            return all;
         }
 
         /// <summary>
@@ -236,7 +254,7 @@ namespace NorvoRo
         /// </summary>
         public FeatureRec FindFeature(LatLonBox box, char entType)
         {
-            foreach (FeatureRec f in m_ftrs.GetAll())
+            foreach (FeatureRec f in GetFeatures())
             {
                 if (f.ent != null && f.ent.entType == entType && f.ent.overlaps(box))
                 {

@@ -357,7 +357,9 @@ namespace NorvoRo.Phone
                         afterLabel = true;
                     if ((e is Entry en && (afterLabel || en.Placeholder == field)) || (e is Editor && afterLabel))
                     {
-                        if (e is Entry entry)
+                        if (!((VisualElement)e).IsEnabled)
+                            Print("ERROR read-only field: " + field);
+                        else if (e is Entry entry)
                             entry.Text = text;
                         else
                             ((Editor)e).Text = text;
