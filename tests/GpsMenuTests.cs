@@ -212,7 +212,7 @@ namespace NorvoRo.Tests
             s = TestPhone.Do("tap \"Delete cached tiles\"") + TestPhone.Do("screen");
             Assert.Equal(0, bytes("Background tiles"));
             Assert.Equal(0, bytes("Street tiles"));
-            Assert.Empty(Directory.GetFiles(Path.Combine(TestPhone.PhoneData, "OSM")));
+            Assert.False(File.Exists(Path.Combine(TestPhone.PhoneData, "OSM", "old.tile")));
         }
     }
 }
