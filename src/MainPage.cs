@@ -31,7 +31,6 @@ namespace NorvoRo
         Label m_status;
 
         StackLayout m_menuForm;         // full screen form with title row and scrolling body
-        StackLayout m_menuTitleRow;
         Label m_menuTitle;
         ScrollView m_menuBody;
         FormNames m_backForm;
@@ -161,9 +160,9 @@ namespace NorvoRo
             var back = new MR.Gestures.Image { Source = "btnBack.png" };
             back.Tapped += (s, e) => GoBack();
             m_menuTitle = new Label { TextColor = Color.White, FontSize = Device.GetNamedSize(NamedSize.Large, typeof(Label)), HorizontalOptions = LayoutOptions.StartAndExpand };
-            m_menuTitleRow = new StackLayout { Orientation = StackOrientation.Horizontal, BackgroundColor = Color.FromHex("6B5A4B"), Padding = 4, Children = { back, m_menuTitle } };
+            var titleRow = new StackLayout { Orientation = StackOrientation.Horizontal, BackgroundColor = Color.FromHex("6B5A4B"), Padding = 4, Children = { back, m_menuTitle } };
             m_menuBody = new ScrollView { VerticalOptions = LayoutOptions.FillAndExpand };
-            m_menuForm = new StackLayout { BackgroundColor = Color.FromHex("BFA68F"), Spacing = 0, IsVisible = false, Children = { m_menuTitleRow, m_menuBody } };
+            m_menuForm = new StackLayout { BackgroundColor = Color.FromHex("BFA68F"), Spacing = 0, IsVisible = false, Children = { titleRow, m_menuBody } };
             addFull(m_root, m_menuForm);
 
             Content = m_root;
@@ -430,14 +429,6 @@ namespace NorvoRo
         public void ShowFullScreenForm(string title, View headerItem, StackLayout form, FormNames backForm)
         {
             m_menuTitle.Text = title;
-            if (m_menuTitleRow.Children.Count > 2)
-            {
-                m_menuTitleRow.Children.RemoveAt(2);
-            }
-            if (headerItem != null)
-            {
-                m_menuTitleRow.Children.Add(headerItem);
-            }
             if (m_menuBody.Content != form)
             {
                 hideAll(m_menuBody.Content);
