@@ -111,4 +111,38 @@ namespace NorvoRo.Phone
             return names;
         }
     }
+    /// <summary>
+    /// What the device stand-ins share: a feed of their file, Stop, IsRunning and GetLastError.
+    /// </summary>
+    public class FeedDevice
+    {
+        protected LineFeed m_feed;
+        protected string m_lastError = "";
+
+        /// <summary>
+        /// Feeds the lines of file to onLine; false with the reason when there is no such file.
+        /// </summary>
+        protected bool Open(string file, string noFile, string notFound, Action<string> onLine)
+        {
+            Stop();
+            if (String.IsNullOrEmpty(file) || !File.Exists(file))
+            {
+                m_lastError = String.IsNullOrEmpty(file) ? noFile : notFound;
+                return false;
+            }
+            m_lastError = "";
+            m_feed = new LineFeed(file, onLine);
+            return true;
+        }
+
+        public void Stop()
+        {
+            m_feed?.Stop();
+            m_feed = null;
+        }
+
+        public bool IsRunning() { return m_feed != null; }
+
+        public string GetLastError() { return m_lastError; }
+    }
 }

@@ -2,15 +2,11 @@
 // env NORVORO_RD = "Name=/path/file;..." names them and the file of lines each one sends.
 using System;
 using System.Collections;
-using System.IO;
 
 namespace NorvoRo.Phone
 {
-    public class RadioDetection : RadioDetectionListener
+    public class RadioDetection : FeedDevice, RadioDetectionListener
     {
-        LineFeed m_feed;
-        string m_lastError = "";
-
         public ArrayList GetPairedDevices()
         {
             return LineFeed.Names(Environment.GetEnvironmentVariable("NORVORO_RD"));
@@ -18,31 +14,13 @@ namespace NorvoRo.Phone
 
         public bool Start(string deviceName)
         {
-            Stop();
             string file = (string)LineFeed.ParseDevices(Environment.GetEnvironmentVariable("NORVORO_RD"))[deviceName ?? ""];
-            if (file == null)
+            if (!Open(file, "Radio Detection device " + deviceName + " is not paired", "Cannot connect to " + deviceName + " (" + file + " not found)", line => m_lastError = line))
             {
-                m_lastError = "Radio Detection device " + deviceName + " is not paired";
-                return false;
-            }
-            if (!File.Exists(file))
-            {
-                m_lastError = "Cannot connect to " + deviceName + " (" + file + " not found)";
                 return false;
             }
             m_lastError = "Connected to " + deviceName;
-            m_feed = new LineFeed(file, line => m_lastError = line);
             return true;
         }
-
-        public void Stop()
-        {
-            m_feed?.Stop();
-            m_feed = null;
-        }
-
-        public bool IsRunning() { return m_feed != null; }
-
-        public string GetLastError() { return m_lastError; }
     }
 }
