@@ -391,12 +391,13 @@ namespace NorvoRo
             m_form.enableApplyButton(false);
             showMessage("wait...");
             // The continuation runs on the UI context so the layout updates happen on the UI
-            // thread. The Apply button is re-enabled even when the pick is cancelled or returns
-            // nothing.
+            // thread. The Apply button is re-enabled even when the pick is cancelled, fails or
+            // returns nothing; a failed pick shows its error.
             await camera.PickPhotoAsync().ContinueWith(t =>
             {
                 m_form.enableApplyButton(true);
                 showMessage("");
+                if (t.IsFaulted) { showMessage(t.Exception.InnerException.Message); return; }
                 if (!t.IsCanceled)
                 {
                     MediaFile foto = t.Result;
@@ -407,12 +408,12 @@ namespace NorvoRo
                     pic.isNewDoc = true; // diferent from pics that came from server
                     pic.ctrl = null;
                     // The file is renamed so that picking the same photo again does not collide
-                    // with the same name. The suffix is only a millisecond value from 0 to 999, so
-                    // two names can still collide.
+                    // with the same name.
                     string newPath = addRandomFileSuffix(foto.Path);
                     System.IO.File.Move(foto.Path, newPath);
                     pic.localFile = newPath;
                     m_pics.Add(pic);
+                    m_modified = true;
 
                     m_expanded = true;
                     updateAttchmentsBox();
@@ -429,13 +430,13 @@ namespace NorvoRo
         }
 
         /// <summary>
-        /// Inserts the suffix before the extension. For example, "a/b.jpg" at 437 ms becomes
-        /// "a/b_437.jpg".
+        /// Inserts the time to the millisecond before the extension. For example, "a/b.jpg" at
+        /// 2024-03-05 14:07:09.437 becomes "a/b_20240305140709437.jpg".
         /// </summary>
         private string addRandomFileSuffix(string fileName)
         {
             string ext = Path.GetExtension(fileName);
-            return fileName.Substring(0, fileName.Length - ext.Length) + "_" + DateTime.Now.Millisecond.ToString() + ext;
+            return fileName.Substring(0, fileName.Length - ext.Length) + "_" + DateTime.Now.ToString("yyyyMMddHHmmssfff") + ext;
         }
 
         async void TakePicClicked(object sender, EventArgs e)
@@ -490,6 +491,7 @@ namespace NorvoRo
             pic.localFile = foto.Path;
 
             m_pics.Add(pic);
+            m_modified = true;
 
             m_expanded = true;
             updateAttchmentsBox();

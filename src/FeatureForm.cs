@@ -224,8 +224,8 @@ namespace NorvoRo
                 fd = null;
                 m_mainPage.AddMarker(E, true);
                 step = 22;
-                // The body is filled only if every field built without error. After an exception
-                // the form is still marked open, but without new content.
+                // After an exception the catch shows the fields built so far, and the form is
+                // still marked open.
                 body.Content = S;
                 step = 23;
             }
@@ -235,6 +235,9 @@ namespace NorvoRo
                 if (fd!=null && !String.IsNullOrEmpty(fd.name)) { field = fd.name; }
                 // step, fi and the field name locate the failing field in the log.
                 MainPage.log("FeatureForm Const Exception at step=" + step + ", fi="+fi+ ", fld="+field+", err=" + ex.Message);
+                // apply and close walk only the controls that were built
+                m_ctrls = (m_ctrls ?? new iFormControl[0]).Where(c => c != null).ToArray();
+                body.Content = S;
             }
             m_isOpen = true;
             MainPage.log("FeatureForm construction done");

@@ -73,14 +73,13 @@ namespace NorvoRo
                                 origVal = origVal.Substring(3);
 
                             // There should be a note heading as the first line, but if a user has intentionally
-                            // deleted it, must check. It is taken to be there only if no '/' or '@'
-                            // first appears past the end of that line
+                            // deleted it, must check. It is taken to be there only if a '/' or '@'
+                            // appears and none first appears past the end of that line
                             int firstEol = origVal.IndexOfAny("\r\n".ToCharArray());
                             // For example, "3/04/2024 bob\r\ntext" gives firstEol 13 with '/' at
                             // 1, so the header is "3/04/2024 bob". If the first '/' or '@' comes
-                            // after the line end, or neither appears (IndexOf is -1), nothing is
-                            // split off.
-                            if( firstEol > 0 &&  origVal.IndexOf('/') < firstEol &&  origVal.IndexOf('@') < firstEol)
+                            // after the line end, or neither appears, nothing is split off.
+                            if( firstEol > 0 && origVal.IndexOfAny("/@".ToCharArray()) >= 0 &&  origVal.IndexOf('/') < firstEol &&  origVal.IndexOf('@') < firstEol)
                             {
                                 m_newNoteHeader = origVal.Substring(0, firstEol);
                                 // Only the character at firstEol is skipped; the leftover "\n" of

@@ -163,8 +163,7 @@ namespace NorvoRo
         public void SetLockable(string val, bool initiallyLocked)
         {
             m_lockable = true;
-            // If val is not one of the picker items, this does not select it, and the previous
-            // selection may remain.
+            // If val is not one of the picker items, nothing is selected.
             m_picker.SelectedItem = val;  // Presume we're locking new features and show locked value
             m_pickLoc.IsVisible = true;
             // Called after m_lockable is set, because setLockState ignores a lock request on a
@@ -204,10 +203,9 @@ namespace NorvoRo
         {
             lockedValue = null; // Set if field was locked
 
-            string val = (string)m_picker.SelectedItem;  // Read value from controls
+            string val = (string)m_picker.SelectedItem ?? "";  // Read value from controls
             // On a new feature or a re-edit, any non-empty value is reported even when unchanged,
-            // so presets and locked values get written. SelectedItem is null when nothing is
-            // selected, and then Length throws.
+            // so presets and locked values get written. Nothing selected reads as "".
             if (m_initialVal != val || (isNewFtr && val.Length > 0) || (isReEdit && val.Length > 0))
             {
                 // The locked value is passed back only when adding a new feature, so the caller

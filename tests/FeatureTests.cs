@@ -92,6 +92,13 @@ namespace NorvoRo.Tests
             Assert.Contains("ERROR read-only field: Owner", TestPhone.Do("type Owner Someone"));
             Assert.DoesNotContain("ERROR", TestPhone.Do("type Notes Gate broken"));
             Assert.Contains("[btnApply.png]", TestPhone.Do("screen"));
+
+            // A value a control cannot show (Photos not a document list): the fields built show
+            // and the form closes.
+            MainPage.Current.m_map.GetLayerByName("Poles").m_ftrs.m_features.Find(f => f.fid == 3).values[5] = "pole103.jpg";
+            s = TestPhone.Do("tapmap 45.4225 -75.6970") + TestPhone.Do("screen");
+            Assert.Equal("40", Next(s, "Height"));
+            Assert.DoesNotContain("EXCEPTION", TestPhone.Do("tap btnClose.png"));
         }
 
         [Fact]
@@ -241,6 +248,13 @@ namespace NorvoRo.Tests
             Assert.Equal(installed, value(rec, "Installed"));
             Assert.Equal("{+}1/02/2026 bob\r\nfirst note", value(rec, "Notes"));
             Assert.Single(rec["edits"], e => (string)e["fieldName"] == "Notes");
+
+            // a default not in the pick list selects nothing: no value, and the re-edit applies
+            poles.m_sortedFields.Cast<FieldDef>().First(f => f.name == "Status").defaultValue = "Fair";
+            PointEnt pt2 = new PointEnt(45.417, -75.695) { ftrId = poles.m_ftrs.NextNewFid() };
+            apply(new FeatureRec() { fid = pt2.ftrId, ent = pt2 }, true);
+            apply(poles.m_ftrs.GetAll().Find(f => f.fid == pt2.ftrId), false);
+            Assert.DoesNotContain("Status", names(pt2.ftrId));
         }
 
         /// <summary>
