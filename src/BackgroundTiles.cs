@@ -157,12 +157,12 @@ namespace NorvoRo
 
 
 			SPoint w;
-			SKPaint mapPaint = new SKPaint ();
+			using SKPaint mapPaint = new SKPaint ();
 			mapPaint.Color = SKColors.Blue;
 			mapPaint.IsStroke = true;
 			mapPaint.StrokeWidth = 4;
 
-			SKPaint connectingPaint = new SKPaint ();
+			using SKPaint connectingPaint = new SKPaint ();
 			connectingPaint.Color = SKColors.Yellow;
 			connectingPaint.IsStroke = true;
 			connectingPaint.StrokeWidth = 2;
@@ -240,7 +240,8 @@ namespace NorvoRo
 
 									image = SKImage.FromEncodedData (File.ReadAllBytes (fileName));
 									rect = new SKRect (xmin, ymax, xmax, ymin);
-									canvas.DrawImage (image, cropRect, rect, null);
+									using (image)
+										canvas.DrawImage (image, cropRect, rect, null);
 								} else {
 									fileName = getFileName (maxZoom-2, tilex/4, tiley/4);
 									if (File.Exists (fileName)) {
@@ -251,7 +252,8 @@ namespace NorvoRo
 										cropRect = new SKRect (cropx, cropy, cropx + 64, cropy + 64);
 										image = SKImage.FromEncodedData (File.ReadAllBytes (fileName));
 										rect = new SKRect (xmin, ymax, xmax, ymin);
-										canvas.DrawImage (image, cropRect, rect, null);
+										using (image)
+											canvas.DrawImage (image, cropRect, rect, null);
 									} else {
 										fileName = getFileName (maxZoom-3, tilex/8, tiley/8);
 										if (File.Exists (fileName)) {
@@ -262,7 +264,8 @@ namespace NorvoRo
 											cropRect = new SKRect (cropx, cropy, cropx + 32, cropy + 32);
 											image = SKImage.FromEncodedData (File.ReadAllBytes (fileName));
 											rect = new SKRect (xmin, ymax, xmax, ymin);
-											canvas.DrawImage (image, cropRect, rect, null);
+											using (image)
+												canvas.DrawImage (image, cropRect, rect, null);
 										}
 									}
 								}
@@ -272,7 +275,8 @@ namespace NorvoRo
 						{
 							image = SKImage.FromEncodedData (File.ReadAllBytes (fileName));
 							rect = new SKRect (xmin, ymax, xmax, ymin);
-							canvas.DrawImage (image, rect, null);
+							using (image)
+								canvas.DrawImage (image, rect, null);
 
 						}
 
@@ -345,11 +349,12 @@ namespace NorvoRo
 			// Bodies under 1000 bytes are not written to the cache.
 			if (responseBody.Length >= minSize)
 			{
-				System.IO.FileStream fs 
-				= new System.IO.FileStream(filePath,System.IO.FileMode.Create);
-				fs.Write(responseBody,0,responseBody.Length);
-				fs.Flush();
-				fs.Close();
+				using (System.IO.FileStream fs 
+				= new System.IO.FileStream(filePath,System.IO.FileMode.Create))
+				{
+					fs.Write(responseBody,0,responseBody.Length);
+					fs.Flush();
+				}
 				if (mainPage != null)
 					mainPage.queDelayedRedraw ();
 				return true;

@@ -134,9 +134,9 @@ namespace NorvoRo
 				return true;
 			}
 
-			// The iOS geolocator counts as active whenever it is set. It is not checked for
-			// IsListening, unlike the other two sources.
-			if (m_coreLocation != null) {
+			// The iOS geolocator counts as active only while it is listening, like the other two
+			// sources; Disconnect stops it but leaves it set.
+			if (m_coreLocation != null && m_coreLocation.IsListening) {
 				zoomToNextFix = true;
                 following = true;
 	            return true;
@@ -172,6 +172,7 @@ namespace NorvoRo
 			}
             if (m_coreLocation != null && m_coreLocation.IsListening) {
                 m_coreLocation.StopListeningAsync();
+                m_coreLocation.PositionChanged -= coreLocation_PositionChanged;
             }
             if (m_coreLocation2 != null) {
                 m_coreLocation2.Stop();
@@ -339,8 +340,8 @@ namespace NorvoRo
 					m_coreLocation = null;
                     return false;
                 }
-                // The handler is attached only when not already listening, so reconnecting does
-                // not add a second PositionChanged subscription.
+                // The handler is attached only when not already listening, and Disconnect detaches
+                // it, so reconnecting does not add a second PositionChanged subscription.
                 if (m_coreLocation.IsListening == false) {
 					m_coreLocation.StartListeningAsync(TimeSpan.FromSeconds(1), 0, false, null); 
 					m_coreLocation.PositionChanged += coreLocation_PositionChanged;
@@ -396,13 +397,15 @@ namespace NorvoRo
             stack.Children.Add(devPrompt);
 
             ArrayList devList = null;
+            string error = "";
             // An exception while listing Bluetooth devices leaves devList null, and the picker
-            // then offers only NONE and ONBOARD.
+            // then offers only NONE and ONBOARD, with the exception's message as the error.
             try {
 				createBluetoothInterface();
 				devList = m_btDevice.GetPairedDevices();
 			}
-            catch (Exception) {
+            catch (Exception ex) {
+				error = lastError = ex.Message;
             }
 
             Picker deviceControl = new Picker
@@ -420,7 +423,6 @@ namespace NorvoRo
 				deviceControl.SelectedIndex = 1;
 			}
 
-            string error = "";
             if (devList != null) {
                 foreach (string name in devList) {
                     deviceControl.Items.Add(name);
@@ -430,7 +432,7 @@ namespace NorvoRo
 						deviceControl.SelectedIndex = deviceControl.Items.Count - 1;
 					}
 				}
-            } else
+            } else if (error == "")
             {
 				// get the error
 				error = m_btDevice.GetLastError();
@@ -578,16 +580,16 @@ namespace NorvoRo
 			// only draw if valid position
 			if (hasLocation()) {
 				if (view != null) {
-					SKPaint circleBorder = new SKPaint();
+					using SKPaint circleBorder = new SKPaint();
 					circleBorder.StrokeWidth = 10;
 					circleBorder.IsStroke = true;
 					circleBorder.Color = SKColors.Yellow;
 
-					SKPaint crossBorder = new SKPaint();
+					using SKPaint crossBorder = new SKPaint();
 					crossBorder.IsStroke = true;
 					crossBorder.StrokeWidth = 2;
 
-					SKPaint fill = new SKPaint();
+					using SKPaint fill = new SKPaint();
 					fill.IsStroke = false;
 					fill.Color = SKColor.Parse("40FFFF00");
 

@@ -177,7 +177,8 @@ namespace NorvoRo
                 // Small tile size.
                 tilelonspan = 0.3;
                 // Repeated additions of 0.3 collect floating-point error; getTilePath rounds to
-                // tenths of a degree, so file names still come out right.
+                // tenths of a degree, so file names still come out right, and the loops end half a
+                // tile past max so the last column and row are not lost to that error.
                 tilelatspan = 0.3;
 
                 // Get south/west corner small tile coordindates and north/east bog tile coordinates for area to display.
@@ -185,9 +186,9 @@ namespace NorvoRo
                 max = getStreetTileAt(viewBox.max);
 
                 // Inclusive bounds for the same reason as the big-tile loop.
-                for (double lon = min.lon; lon <= max.lon; lon += tilelonspan)
+                for (double lon = min.lon; lon < max.lon + tilelonspan / 2; lon += tilelonspan)
                 {
-                    for (double lat = min.lat; lat <= max.lat; lat += tilelatspan)
+                    for (double lat = min.lat; lat < max.lat + tilelatspan / 2; lat += tilelatspan)
                     {
                         // Display local small tile.
                         tileFileName = getTilePath(tilelonspan, lat, lon);
@@ -304,14 +305,15 @@ namespace NorvoRo
             // Anything between the header fields and offset is skipped.
             pos = offset;
 
-            while (pos < fileLen)
+            while (pos + 5 <= fileLen)
             {
                 type = (char)data[pos];
                 pos++;
                 dataLen = BitConverter.ToInt32(data, pos);
                 pos += 4;
-                // A type 0 or length 0 record ends the record list even if more bytes follow.
-                if (type == 0 || dataLen == 0)
+                // A type 0 or length 0 record ends the record list even if more bytes follow, and
+                // a record running past the end of a truncated file ends it too.
+                if (type == 0 || dataLen == 0 || pos + dataLen > fileLen)
                 {
                     break;
                 }
@@ -554,11 +556,11 @@ namespace NorvoRo
 
             reader.BaseStream.Position = offset;
 
-            while (reader.BaseStream.Position < fileLen)
+            while (reader.BaseStream.Position + 5 <= fileLen)
             {
                 type = reader.ReadChar();
                 dataLen = reader.ReadInt32();
-                if (type == 0 || dataLen == 0)
+                if (type == 0 || dataLen == 0 || reader.BaseStream.Position + dataLen > fileLen)
                 {
                     break;
                 }
@@ -839,7 +841,7 @@ namespace NorvoRo
 
         /// <summary>
         /// The paint is changed in place and kept between records, so every branch must set every
-        /// property that differs by class; only the 'h' cases reset PathEffect.
+        /// property that differs by class, PathEffect included.
         /// </summary>
         private void getPenPaint(char clsHigh, byte clsLow, int zoom, double dpi, ref SKPaint paint)
         {
@@ -927,15 +929,15 @@ namespace NorvoRo
             }
             else if (clsHigh == 's') // Railway
             {
-                // Railway and other branches leave PathEffect as set by the last highway record,
-                // so a footway dash can carry over.
                 paint.StrokeWidth = dpiFactor * 2;
                 paint.Color = SKColors.DarkRed;
+                paint.PathEffect = null;
             }
             else
             {
                 paint.StrokeWidth = 2;
                 paint.Color = SKColors.Black;
+                paint.PathEffect = null;
             }
         }
 
@@ -953,7 +955,7 @@ namespace NorvoRo
             {
                 return Math.Max(2, minWidth);
             }
-            else if (zoom == 11)
+            else if (zoom < 11)
             {
                 return Math.Max(3, minWidth);
             }
@@ -1122,9 +1124,10 @@ namespace NorvoRo
                 min = getStreetTileAt(box.min);
                 max = getStreetTileAt(box.max);
 
-                for (lon = min.lon; lon <= max.lon; lon += tilelonspan)
+                // Half a tile past max, as in Draw, so drift from adding 0.3 loses no column or row.
+                for (lon = min.lon; lon < max.lon + tilelonspan / 2; lon += tilelonspan)
                 {
-                    for (lat = min.lat; lat <= max.lat; lat += tilelatspan)
+                    for (lat = min.lat; lat < max.lat + tilelatspan / 2; lat += tilelatspan)
                     {
                         // Find missing small tiles.
                         tileFileName = getTilePath(tilelonspan, lat, lon);

@@ -1,8 +1,11 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
+using NorvoRo.Phone;
+using Xamarin.Forms;
 using Xunit;
 
 namespace NorvoRo.Tests
@@ -56,6 +59,40 @@ namespace NorvoRo.Tests
             Assert.False(FeatureTests.Ui(() => gps.following));
             TestPhone.Do("wait 2");
             Assert.False(fixInView());
+
+            // the setup form shows the running onboard source, not GPS Off
+            TestPhone.Do("tap btnMenu.png");
+            Assert.Contains("\nDevice's Onboard GPS\n", TestPhone.Do("tap \"GPS Setup\"") + TestPhone.Do("screen"));
+        }
+
+        [Fact]
+        public void IosGpsTurnedOffInSetupLetsTheGpsButtonOpenSetup()
+        {
+            string fixes = tempFile("45.421 -75.699 70 3\n45.422 -75.699 70 3\n");
+            TestPhone.Launch(() =>
+            {
+                TestPhone.PlaceMap(1);
+                File.WriteAllText(Path.Combine(TestPhone.PhoneData, "device.cfg"), "{\"mid\":1,\"gpsSource\":\"Device's Onboard GPS\"}");
+            }, "NORVORO_GPS_FIXES=" + fixes);
+            // the phone as NORVORO_PLATFORM=iOS makes it, for this test only
+            PropertyInfo platform = typeof(PlatformServices).GetProperty("RuntimePlatform");
+            platform.SetValue(Device.PlatformServices, Device.iOS);
+            try
+            {
+                TestPhone.Do("tap btnGps.png");
+                TestPhone.Do("wait 1.5");
+                Assert.True(FeatureTests.Ui(() => MainPage.Current.m_gps.hasFix(5, 5)));
+                TestPhone.Do("tap btnMenu.png");
+                TestPhone.Do("tap \"GPS Setup\"");
+                TestPhone.Do("pick \"GPS Off\"");
+                TestPhone.Do("tap Close");
+                Assert.Contains("Select a GPS source", TestPhone.Do("tap btnGps.png") + TestPhone.Do("screen"));
+                Assert.False(FeatureTests.Ui(() => MainPage.Current.m_gps.following));
+            }
+            finally
+            {
+                platform.SetValue(Device.PlatformServices, Device.Android);
+            }
         }
 
         [Fact]

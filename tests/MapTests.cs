@@ -41,7 +41,14 @@ namespace NorvoRo.Tests
         [Fact]
         public void OpenMapDrawsFeaturesWhereTheyAreAndPans()
         {
-            TestPhone.Launch(openSampleTown);
+            TestPhone.Launch(() =>
+            {
+                openSampleTown();
+                // a street tile cut off inside its third record, as by an interrupted download
+                string tile = Path.Combine(TestPhone.PhoneData, "OSM", "t03_1041_1353.ovt");
+                Directory.CreateDirectory(Path.GetDirectoryName(tile));
+                File.WriteAllBytes(tile, File.ReadAllBytes(Path.Combine(TestPhone.ServerData, "osm", "t03_1041_1353.ovt")).Take(100).ToArray());
+            });
             SKColor poles = SKColor.Parse("#d01010");
             MainPage.Current.m_view.scale(-75.6990, 45.4195, out int x, out int y);    // pole P-102
             Assert.InRange(x, 10, 470);
@@ -138,6 +145,13 @@ namespace NorvoRo.Tests
                 TestPhone.Do("wait 0.5");
                 Assert.Equal(2, count(log, "getOsmTile&size=3.0"));
                 Assert.Equal(1, count(log, "getOsmTile&size=0.3"));
+
+                // a view across the street tile edge at lon 14.7 asks for the tiles on both sides
+                FeatureTests.Ui(() => MainPage.Current.m_view.SetView(45.45, 14.7, 14));
+                TestPhone.Do("pan 0 0");
+                TestPhone.Do("wait 0.5");
+                Assert.Equal(1, count(log, "getOsmTile&size=0.3&lon=14.4&lat=45.3"));
+                Assert.Equal(1, count(log, "getOsmTile&size=0.3&lon=14.7&lat=45.3"));
             }
             finally
             {
