@@ -395,16 +395,21 @@ namespace NorvoRo
                         // Convert osm file geographic coordinates to view screen pixels.
                         skPointLast = skPoint;
                         view.scale(palong, palat, ref skPoint);
+                        if (path == 0)
+                        {
+                            skPointLast = skPoint;
+                        }
 
-                        // If any point in the line is someplace on the screen.
+                        // If any segment of the line (the box of its two ends) is someplace on the screen;
+                        // a segment crossing the screen with both ends off it counts too.
                         // Need the 100 pixel padding so that text labels centered in the lines don't disappear when the line points
                         // both move off the screen.
-                        if (skPoint.X > -100 && skPoint.X < view.deviceWidth + 100 && skPoint.Y > -100 && skPoint.Y < (view.deviceHeight + 100))
+                        if (Math.Max(skPoint.X, skPointLast.X) > -100 && Math.Min(skPoint.X, skPointLast.X) < view.deviceWidth + 100 && Math.Max(skPoint.Y, skPointLast.Y) > -100 && Math.Min(skPoint.Y, skPointLast.Y) < (view.deviceHeight + 100))
                         {
                             inView = true;
                         }
 
-                        // After the first on-screen point every later point is added, even off
+                        // After the first on-screen segment every later point is added, even off
                         // screen, so a line leaving the view still draws to its end.
                         if (inView == true)
                         {
@@ -625,11 +630,16 @@ namespace NorvoRo
                         // Convert osm file geographic coordinates to view screen pixels.
                         skPointLast = skPoint;
                         view.scale(palong, palat, ref skPoint);
+                        if (path == 0)
+                        {
+                            skPointLast = skPoint;
+                        }
 
-                        // If any point in the line is someplace on the screen.
+                        // If any segment of the line (the box of its two ends) is someplace on the screen;
+                        // a segment crossing the screen with both ends off it counts too.
                         // Need the 100 pixel padding so that text labels centered in the lines don't disappear when the line points
                         // both move off the screen.
-                        if (skPoint.X > -100 && skPoint.X < view.deviceWidth + 100 && skPoint.Y > -100 && skPoint.Y < (view.deviceHeight + 100))
+                        if (Math.Max(skPoint.X, skPointLast.X) > -100 && Math.Min(skPoint.X, skPointLast.X) < view.deviceWidth + 100 && Math.Max(skPoint.Y, skPointLast.Y) > -100 && Math.Min(skPoint.Y, skPointLast.Y) < (view.deviceHeight + 100))
                         {
                             inView = true;
                         }

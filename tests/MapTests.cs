@@ -61,6 +61,11 @@ namespace NorvoRo.Tests
             SKBitmap bmp = shot();
             Assert.True(colourNear(bmp, x2, y2, poles));
             Assert.False(colourNear(bmp, x, y, poles));
+
+            // zoomed in between two vertices of Bank Street that lie far off the screen
+            FeatureTests.Ui(() => MainPage.Current.m_view.SetView(45.4225, -75.6994, 18));
+            MainPage.Current.m_view.scale(-75.69945, 45.4225, out x, out y);
+            Assert.True(colourNear(shot(), x, y, SKColor.Parse("ffccaa")));
         }
 
         [Fact]
