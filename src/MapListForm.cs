@@ -141,11 +141,11 @@ namespace NorvoRo
                     ms.Children.Add(lblUp);
                     lblUp.Text = "Connecting...";
                     // The icon only returns to the plain sync image after a successful connection
-                    // and upload.
+                    // and an upload that left no edits pending.
                     if (await dm.Open(mainPage.m_deviceSettings.user, mainPage.m_deviceSettings.pwd))
                     {
                         await dm.UploadLayers(mid, lblUp, mainPage.m_deviceSettings.did);
-                        img.Source = "btnSync.png";
+                        if (Map.loadFromFile(mid, false)?.areMapEditsPending() == false) img.Source = "btnSync.png";
                     }
                     else
                     {
@@ -291,6 +291,12 @@ namespace NorvoRo
                 return;
             }
 
+            if (arr == null)
+            {
+                placeholder.Text = dm.LastError;
+                return;
+            }
+
             list.Children.Remove(placeholder);
 
             var lbl = new Label { Text = "My Online Maps", FontAttributes = FontAttributes.Bold, HorizontalOptions = LayoutOptions.Start, } ;
@@ -392,9 +398,8 @@ namespace NorvoRo
                     progress.Text = "  Downloading #" + mid + "... (0%)";
                     details.Children.Add(progress);
 
-                    // This reassigns the shared dm captured from the enclosing method, so each
-                    // download uses a fresh connection object.
-                    dm = new dmApi();
+                    // Each download uses a connection object of its own.
+                    var dm = new dmApi();
 
                     if (await dm.Open(mainPage.m_deviceSettings.user, mainPage.m_deviceSettings.pwd))
                     {
@@ -429,6 +434,10 @@ namespace NorvoRo
                         mainPage.GoBack();
 
 
+                    }
+                    else
+                    {
+                        progress.Text = dm.LastError;
                     }
 
 

@@ -76,8 +76,13 @@ namespace NorvoRo
             {
                 // Year only.
                 int year = Tools.atoi(val);
-                // A 4-character value that atoi turns into 0 makes DateTime throw, as year 0 is
-                // out of range.
+                // A 4-character value that atoi turns into 0 or less is no year.
+                if (year < 1)
+                {
+                    date = DateTime.MinValue;
+                    return false;
+                }
+
                 date = new DateTime(year, 1, 1);
                 return true;
             }
@@ -168,7 +173,7 @@ namespace NorvoRo
                     }
                 }
 
-                double res = Convert.ToDouble(str);
+                double res = Convert.ToDouble(str, CultureInfo.InvariantCulture);
                 return res;
             }
             catch (Exception)
@@ -195,7 +200,7 @@ namespace NorvoRo
             str = str.Replace("/", "%2F");
             str = str.Replace("\n", "%0A");
             str = str.Replace("\r", "");
-            str = str.Replace("\t", " ");   // Tabs often show up in copy/pasted lat/lon values.
+            str = str.Replace("\t", "%20");   // Tabs often show up in copy/pasted lat/lon values.
             str = str.Replace("\\", "%5C");
 
             return str;
@@ -408,7 +413,7 @@ namespace NorvoRo
                 fullOutDir += Path.DirectorySeparatorChar;
             }
 
-            using (FileStream fs = new FileStream(zipFile, FileMode.Open))
+            using (FileStream fs = new FileStream(zipFile, FileMode.Open, FileAccess.Read))
             {
                 using (ZipArchive archive = new ZipArchive(fs, ZipArchiveMode.Read))
                 {
@@ -421,8 +426,13 @@ namespace NorvoRo
                             continue;
                         }
 
-                        // Directory entries and entries in subfolders are not given folders here;
-                        // opening their output file throws.
+                        // Folders are made for entries in subfolders; directory entries have no file.
+                        Directory.CreateDirectory(Path.GetDirectoryName(outputPath));
+                        if (entry.Name.Length == 0)
+                        {
+                            continue;
+                        }
+
                         using (Stream file = entry.Open())
                         {
                             using (FileStream outfile = new FileStream(outputPath, FileMode.Create))

@@ -89,7 +89,7 @@ namespace NorvoRo
             string url = m_domain + "/offlineSync.ashx?a=ping" +
                 "&mid=" + set.mid.ToString() +
                 "&did=" + set.did.ToString() +
-                "&u=" + set.user +
+                "&u=" + Tools.cleanForUrl(set.user) +
                 "&g=" + Tools.cleanForUrl(set.gpsSource) +
                 "&b=" + bld +
                 "&v=" + ver;
@@ -136,8 +136,10 @@ namespace NorvoRo
                 url += "&time=" + Tools.cleanForUrl( DateTime.Now.ToString("yyyy-MM-dd HH:mm") );
                 url += "&api=" + m_apiVersion;
 
-                // Open creates the client, with its cookie handler, that every later request uses.
-                // Other calls depend on the login session kept in those cookies.
+                // Open creates the client, with its cookie handler, that every later request uses;
+                // a client from an earlier Open is disposed first. Other calls depend on the login
+                // session kept in those cookies.
+                Close();
                 m_client = new HttpClient(httpClientHandler);
                 m_client.Timeout = TimeSpan.FromSeconds(60);
 
@@ -265,7 +267,7 @@ namespace NorvoRo
                 status.Text = "Getting basemaps " + (++count).ToString() + " of " + tiles.Count.ToString() + "...";
 
                 string url = m_domain + "/offlineSync.ashx?a=getOsmTile" +
-                    "&size=" + m.size.ToString("0.0") + "&lon=" + m.lon.ToString("0.0") + "&lat=" + m.lat.ToString("0.0");
+                    "&size=" + m.size.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + "&lon=" + m.lon.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + "&lat=" + m.lat.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture);
                 
                 // With a minimum of 24 bytes, a shorter tile reply is not saved, and the tile
                 // counts as done anyway.
@@ -429,8 +431,6 @@ namespace NorvoRo
                     {
                         step = 1;
                         status.Text = "Uploading " + m.layers[i].name + "...";
-                        // The timeout count starts over for each layer upload.
-                        timeoutCount = 0;
 
                         step = 2;
                         var fileContent = new ByteArrayContent(File.ReadAllBytes(m.layers[i].EditFilePath));

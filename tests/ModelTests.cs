@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using NorvoRo;
@@ -168,7 +169,25 @@ namespace NorvoRo.Tests
         }
 
         [Fact]
-        public void UnzipSkipsEntriesOutsideItsFolder()
+        public void HtmlColorsAndYearDatesParse()
+        {
+            CultureInfo was = CultureInfo.CurrentCulture;
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");      // comma decimals
+                Assert.Equal(127, Tools.htmlToSKColor("rgba(32, 160, 32, 0.5)").Alpha);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = was;
+            }
+            Assert.True(Tools.parseDateField("2015", out DateTime year));
+            Assert.Equal(2015, year.Year);
+            Assert.False(Tools.parseDateField("abcd", out year));
+        }
+
+        [Fact]
+        public void UnzipMakesSubfoldersAndSkipsEntriesOutsideItsFolder()
         {
             string dir = Path.Combine(Path.GetTempPath(), "unzip" + Guid.NewGuid().ToString("N"));
             string zip = dir + ".zip";
@@ -176,9 +195,12 @@ namespace NorvoRo.Tests
             {
                 using (StreamWriter w = new StreamWriter(a.CreateEntry("features.json").Open())) w.Write("[]");
                 using (StreamWriter w = new StreamWriter(a.CreateEntry("../evil.txt").Open())) w.Write("x");
+                a.CreateEntry("docs/");
+                using (StreamWriter w = new StreamWriter(a.CreateEntry("docs/a/b.txt").Open())) w.Write("b");
             }
             Assert.True(Tools.Unzip(zip, Path.Combine(dir, "out")));
             Assert.True(File.Exists(Path.Combine(dir, "out", "features.json")));
+            Assert.Equal("b", File.ReadAllText(Path.Combine(dir, "out", "docs", "a", "b.txt")));
             Assert.False(File.Exists(Path.Combine(dir, "evil.txt")));
             Assert.False(Tools.Unzip(zip + ".missing", dir));
         }

@@ -1,4 +1,6 @@
 using System;
+using System.Collections;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -133,6 +135,13 @@ namespace NorvoRo.Tests
             TestPhone.Do("tap btnBack.png");
             TestPhone.Do("tap \"Download New Map\"");
             Assert.Contains("Error connecting to server:", TestPhone.Do("screen"));
+
+            // Logged in, but the map list is refused.
+            HttpListener refused = answering(u => u.Contains("a=login") ? (200, loggedIn) : (200, "{\"err\":\"Account locked\"}"), out dmApi.m_domain);
+            TestPhone.Do("tap btnBack.png");
+            TestPhone.Do("tap \"Download New Map\"");
+            Assert.Contains("Account locked", TestPhone.Do("screen"));
+            refused.Stop();
         }
 
         [Fact]
@@ -214,6 +223,27 @@ namespace NorvoRo.Tests
             Assert.Equal("pic a", File.ReadAllText(Path.Combine(TestPhone.ServerData, "docs", "3", "a.jpg")));
             Assert.False(File.Exists(Path.Combine(TestPhone.ServerData, "docs", "3", "b.jpg")));
             Assert.Equal("44", (string)features(Path.Combine(TestPhone.ServerData, "layers"), 3)[1]["values"][2]);
+        }
+
+        [Fact]
+        public async Task OsmTilesAreAskedForWithDotsInACommaCulture()
+        {
+            TestPhone.Launch();
+            dmApi.m_domain = TestPhone.Url;
+            var dm = new dmApi();
+            Assert.True(await dm.Open("demo", "demo1234"));
+            string tile = phone("t.ovt");
+            CultureInfo was = CultureInfo.CurrentCulture;
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                await dm.DownloadOsmTiles(new ArrayList { new MissingTile { size = 0.3f, lon = -75.9f, lat = 45.3f, localPath = tile } }, new Label());
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = was;
+            }
+            Assert.True(File.Exists(tile));
         }
 
         [Fact]
