@@ -431,6 +431,8 @@ namespace NorvoRo
                     {
                         step = 1;
                         status.Text = "Uploading " + m.layers[i].name + "...";
+                        // The timeout count starts over for each layer upload.
+                        timeoutCount = 0;
 
                         step = 2;
                         var fileContent = new ByteArrayContent(File.ReadAllBytes(m.layers[i].EditFilePath));
