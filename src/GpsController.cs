@@ -533,7 +533,7 @@ namespace NorvoRo
 
 			//if we are following the location, keep the current position visible, 
 			//buffering the box by 10%; don't do anything here if suppressing follow this time.
-			if (following && !suppressFollow)
+			if (following && !suppressFollow && !zoomToNextFix)
             {
 				// Shrinking the view box by 10% makes the map pan once the fix comes near an edge,
 				// not only after it has left the screen.
@@ -549,7 +549,8 @@ namespace NorvoRo
 			}
 			else
             {
-				//if not following, just update the position
+				//if not following, just update the position; a zoom to the next fix (GPS button)
+				//comes before following
 				if (zoomToNextFix)
                 {
 					zoomToNextFix = false;

@@ -152,7 +152,7 @@ namespace NorvoRo.Tests
                 view.SetView(45.42, -75.70, 16);
                 LatLonBox before = view.GetExtents();
                 g.following = true;
-                g.zoomToNextFix = true;
+                g.zoomToNextFix = false;
                 g.lat = 45.4201;
                 g.lon = -75.7001;
                 g.UpdatePosition();
