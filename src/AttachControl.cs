@@ -102,7 +102,7 @@ namespace NorvoRo
             addEdits(m_pics, edits, fld.name);
 
             m_box = box;
-            updateAttchmentsBox();
+            updateAttachmentsBox();
 
             row.Children.Add(box);
 
@@ -199,7 +199,7 @@ namespace NorvoRo
         /// and editable shows only the add buttons; collapsed shows a count button; expanded shows
         /// thumbnails followed by the add buttons.
         /// </summary>
-        private void updateAttchmentsBox()
+        private void updateAttachmentsBox()
         {
             m_box.Children.Clear();
             if (m_pics.Count == 0)
@@ -321,7 +321,7 @@ namespace NorvoRo
         void ShowAttachmentsButton_Clicked(object sender, EventArgs e)
         {
             m_expanded = true;
-            updateAttchmentsBox();
+            updateAttachmentsBox();
         }
         /// <summary>
         /// shortName is resolved against dmApi.m_domain. A relative name replaces the last path
@@ -409,14 +409,14 @@ namespace NorvoRo
                     pic.ctrl = null;
                     // The file is renamed so that picking the same photo again does not collide
                     // with the same name.
-                    string newPath = addRandomFileSuffix(foto.Path);
+                    string newPath = addTimeSuffix(foto.Path);
                     System.IO.File.Move(foto.Path, newPath);
                     pic.localFile = newPath;
                     m_pics.Add(pic);
                     m_modified = true;
 
                     m_expanded = true;
-                    updateAttchmentsBox();
+                    updateAttachmentsBox();
                     m_form.showApply();
                 }
 
@@ -433,7 +433,7 @@ namespace NorvoRo
         /// Inserts the time to the millisecond before the extension. For example, "a/b.jpg" at
         /// 2024-03-05 14:07:09.437 becomes "a/b_20240305140709437.jpg".
         /// </summary>
-        private string addRandomFileSuffix(string fileName)
+        private string addTimeSuffix(string fileName)
         {
             string ext = Path.GetExtension(fileName);
             return fileName.Substring(0, fileName.Length - ext.Length) + "_" + DateTime.Now.ToString("yyyyMMddHHmmssfff") + ext;
@@ -494,7 +494,7 @@ namespace NorvoRo
             m_modified = true;
 
             m_expanded = true;
-            updateAttchmentsBox();
+            updateAttachmentsBox();
             m_form.showApply();
         }
         public FieldDef GetFieldDef()

@@ -647,7 +647,7 @@ namespace NorvoRo
         bool m_lockable;
         bool m_locked;
         bool m_unsub;
-        Button m_lockImg;
+        Button m_lockBtn;
 
         public void Close()
         {
@@ -657,7 +657,7 @@ namespace NorvoRo
             m_initialVal = null;
             m_row = null;
 
-            if (m_lockImg != null) { m_lockImg.Clicked -= Name_Clicked; m_lockImg = null; }
+            if (m_lockBtn != null) { m_lockBtn.Clicked -= Lock_Clicked; m_lockBtn = null; }
             if (m_unsub) { m_editor.TextChanged -= M_editor_TextChanged; }
         }
 
@@ -705,17 +705,17 @@ namespace NorvoRo
             lblRow.Children.Add(label);
 
             // lock btn button
-            m_lockImg = new Button();
-            m_lockImg.Text = "Lock";
-            m_lockImg.FontSize = 10;
-            m_lockImg.Padding = new Thickness(2);
-            m_lockImg.HeightRequest = 20;
-            m_lockImg.WidthRequest = 50;
-            m_lockImg.BackgroundColor = Color.FromHex("c3c3c3");  
-            m_lockImg.Clicked += Name_Clicked;
-            m_lockImg.IsVisible = false;
-            m_lockImg.HorizontalOptions = LayoutOptions.Center;
-            lblRow.Children.Add(m_lockImg);
+            m_lockBtn = new Button();
+            m_lockBtn.Text = "Lock";
+            m_lockBtn.FontSize = 10;
+            m_lockBtn.Padding = new Thickness(2);
+            m_lockBtn.HeightRequest = 20;
+            m_lockBtn.WidthRequest = 50;
+            m_lockBtn.BackgroundColor = Color.FromHex("c3c3c3");  
+            m_lockBtn.Clicked += Lock_Clicked;
+            m_lockBtn.IsVisible = false;
+            m_lockBtn.HorizontalOptions = LayoutOptions.Center;
+            lblRow.Children.Add(m_lockBtn);
             m_row.Children.Add(lblRow);
          
 
@@ -792,7 +792,7 @@ namespace NorvoRo
                 else { setLockState(true); }
             }
         }
-        private void Name_Clicked(object sender, EventArgs e)
+        private void Lock_Clicked(object sender, EventArgs e)
         {
             if (m_lockable)
             {
@@ -808,7 +808,7 @@ namespace NorvoRo
             // button.
             m_lockable = true;
             m_editor.Text = val;
-            m_lockImg.IsVisible = true;
+            m_lockBtn.IsVisible = true;
             setLockState(initiallyLocked);
 
         }
@@ -820,14 +820,14 @@ namespace NorvoRo
                 if (m_lockable && locked)
                 {
                     m_locked = true;
-                    m_lockImg.BackgroundColor = Color.FromHex("6060ff");
-                    m_lockImg.Text = "Lock";
+                    m_lockBtn.BackgroundColor = Color.FromHex("6060ff");
+                    m_lockBtn.Text = "Lock";
                 }
                 else
                 {
                     m_locked = false;
-                    m_lockImg.BackgroundColor = Color.FromHex("c3c3c3");
-                    m_lockImg.Text = "Lock";
+                    m_lockBtn.BackgroundColor = Color.FromHex("c3c3c3");
+                    m_lockBtn.Text = "Lock";
                 }
             
         }

@@ -34,7 +34,7 @@ namespace NorvoRo
 		private SKCanvasView overlayCanvas;
 		private SKCanvasView mapCanvas;
 		private IGeolocator m_coreLocation;
-		private iLocationService m_coreLocation2;		// android only
+		private iLocationService m_locationService;		// android only
         private MainPage m_mainPage;
 		private BtGpsDevice m_btDevice;
 		private Label m_statusLabel;
@@ -142,7 +142,7 @@ namespace NorvoRo
 	            return true;
             }
 
-			if (m_coreLocation2 != null && m_coreLocation2.IsRunning()) {
+			if (m_locationService != null && m_locationService.IsRunning()) {
 				zoomToNextFix = true;
                 following = true;
 	            return true;
@@ -174,8 +174,8 @@ namespace NorvoRo
                 m_coreLocation.StopListeningAsync();
                 m_coreLocation.PositionChanged -= coreLocation_PositionChanged;
             }
-            if (m_coreLocation2 != null) {
-                m_coreLocation2.Stop();
+            if (m_locationService != null) {
+                m_locationService.Stop();
             }
 
             if (m_statusLabel != null && m_statusLabel.IsVisible) {
@@ -301,13 +301,13 @@ namespace NorvoRo
 
 				// Android onboard gps
 				if (Device.RuntimePlatform == Device.Android) {
-					if (m_coreLocation2 == null) {
-						m_coreLocation2 = DependencyService.Get<iLocationService>();
+					if (m_locationService == null) {
+						m_locationService = DependencyService.Get<iLocationService>();
 					}
 					// On Android a failed Start still returns true and turns following on. The
 					// error shows in the form or an alert, and the app waits for fixes anyway.
-					if (!m_coreLocation2.Start(this)) {
-						lastError = m_coreLocation2.GetLastError();
+					if (!m_locationService.Start(this)) {
+						lastError = m_locationService.GetLastError();
 						showGpsMessage(lastError, false);
 					}
 					zoomToNextFix = true;
@@ -379,7 +379,7 @@ namespace NorvoRo
 				m_mainPage.m_deviceSettings.gpsSource = NONE;
 			}
 			// may also get called without a device set if GPS is not selected and gps has never been activated
-			if (m_mainPage.m_deviceSettings.gpsSource != NONE && m_btDevice == null  && m_coreLocation == null && m_coreLocation2 == null) {
+			if (m_mainPage.m_deviceSettings.gpsSource != NONE && m_btDevice == null  && m_coreLocation == null && m_locationService == null) {
 				m_mainPage.m_deviceSettings.gpsSource = NONE;
             }
 
@@ -476,13 +476,13 @@ namespace NorvoRo
 				// false to stop the timer.
 				if (m_statusLabel != null && m_statusLabel.IsVisible) {
 					// convert meters to feet
-					double UncertFt = uncertainty / 0.3048;
+					double uncertFt = uncertainty / 0.3048;
 					m_statusLabel.Text = "Time: " + timeOfFix.ToString("HH:mm:ss") +
 										"\r\nQuality: " + qualityOfFix + 
 										"\r\nLat: " + lat.ToString("0.0000000") +
 										"\r\nLon:" + lon.ToString("0.0000000") +
 										"\r\nElev: " + elev.ToString("0.0") + "ft" +
-										"\r\nHorizontal Accuracy:" + UncertFt.ToString("0.00") + "ft" +
+										"\r\nHorizontal Accuracy:" + uncertFt.ToString("0.00") + "ft" +
 										"\r\n--------\r\n" + metadata + "\r\nError:" + lastError;
 					return true;
 				}

@@ -303,7 +303,7 @@ namespace NorvoRo
 
             list.Children.Add(lbl);
 
-            var BackgroundColor = Color.FromHex("BFA68F");
+            var backgroundColor = Color.FromHex("BFA68F");
             var grayColor = Color.FromHex("AAAAAA");
 
             for (int i = 0; i < arr.Length; i++)
@@ -324,7 +324,7 @@ namespace NorvoRo
                 {
                     Orientation = StackOrientation.Horizontal,
                     HorizontalOptions = LayoutOptions.FillAndExpand,
-                    BackgroundColor = BackgroundColor,
+                    BackgroundColor = backgroundColor,
                     Margin = new Thickness(0, 5, 0, 0),
                     Spacing = 5,
                     Padding = new Thickness(5),

@@ -460,7 +460,7 @@ namespace NorvoRo
             }
         }
 
-        private void drawTile1(string tileFileName, MapView view, SKCanvas canvas)
+        private void drawTileThinned(string tileFileName, MapView view, SKCanvas canvas)
         {
             bool inView;
             BinaryReader reader;
@@ -981,13 +981,13 @@ namespace NorvoRo
 
         /// <summary>
         /// Name layout: one length byte then that many single-byte characters, so names are at most
-        /// 255 bytes; bytesRed includes the length byte.
+        /// 255 bytes; bytesRead includes the length byte.
         /// </summary>
-        public string readName(BinaryReader reader, out int bytesRed)
+        public string readName(BinaryReader reader, out int bytesRead)
         {
             int v = reader.ReadByte();
             char[] word = reader.ReadChars(v);
-            bytesRed = v + 1;
+            bytesRead = v + 1;
             return new string(word);
         }
 
@@ -995,7 +995,7 @@ namespace NorvoRo
         /// Each byte is taken as its own char code, matching the ASCII reader, so bytes above 127
         /// map to Latin-1 code points.
         /// </summary>
-        public string readName(byte[] bb, ref int offset, out int bytesRed)
+        public string readName(byte[] bb, ref int offset, out int bytesRead)
         {
             int v = bb[offset];
             offset++;
@@ -1005,7 +1005,7 @@ namespace NorvoRo
                 word[i] = (char)bb[offset + i];
             }
             offset += v;
-            bytesRed = v + 1;
+            bytesRead = v + 1;
             return new string(word);
         }
 

@@ -15,7 +15,7 @@ namespace NorvoRo
         private FeatureForm m_form;
         private bool m_lockable;  // if true, field can be "policy locked"
         private bool m_locked;  // if true, currently policy locked
-        private Button m_pickLoc;
+        private Button m_lockBtn;
         private StackLayout m_row;
 
         /// <summary>
@@ -28,9 +28,9 @@ namespace NorvoRo
             m_initialVal = null;
 
             // The null checks let Close run twice without throwing.
-            if(m_pickLoc != null)
-                m_pickLoc.Clicked -= Loc_Tapped;
-            m_pickLoc = null;
+            if(m_lockBtn != null)
+                m_lockBtn.Clicked -= Lock_Clicked;
+            m_lockBtn = null;
 
             if(m_picker != null)
                 m_picker.SelectedIndexChanged -=  M_picker_SelectedIndexChanged;
@@ -89,18 +89,18 @@ namespace NorvoRo
 
             // Hidden until SetLockable is called, so only lockable fields on a new-feature form
             // show the lock button.
-            m_pickLoc = new Button();
-            m_pickLoc.Text = "Lock";
-            m_pickLoc.FontSize = 10;
-            m_pickLoc.Padding = new Thickness(2);
-            m_pickLoc.HeightRequest = 20;  // don't follow GUI guidelines on these 
-            m_pickLoc.WidthRequest = 50;
-            m_pickLoc.BackgroundColor = Color.FromHex("c3c3c3");
-            m_pickLoc.Padding = new Thickness(2);
-            m_pickLoc.Clicked += Loc_Tapped;
-            m_pickLoc.IsVisible = false;
-            m_pickLoc.HorizontalOptions = LayoutOptions.Center;
-            llstack.Children.Add(m_pickLoc);
+            m_lockBtn = new Button();
+            m_lockBtn.Text = "Lock";
+            m_lockBtn.FontSize = 10;
+            m_lockBtn.Padding = new Thickness(2);
+            m_lockBtn.HeightRequest = 20;  // don't follow GUI guidelines on these 
+            m_lockBtn.WidthRequest = 50;
+            m_lockBtn.BackgroundColor = Color.FromHex("c3c3c3");
+            m_lockBtn.Padding = new Thickness(2);
+            m_lockBtn.Clicked += Lock_Clicked;
+            m_lockBtn.IsVisible = false;
+            m_lockBtn.HorizontalOptions = LayoutOptions.Center;
+            llstack.Children.Add(m_lockBtn);
             sl.Children.Add(llstack);
 
             m_picker = new Picker();
@@ -142,7 +142,7 @@ namespace NorvoRo
         /// <summary>
         /// Tapped closed lock button, toggle between locked/unlocked states
         /// </summary>
-        private void Loc_Tapped(object sender, EventArgs e)
+        private void Lock_Clicked(object sender, EventArgs e)
         {
             // Clicks do nothing until SetLockable has made the field lockable.
             if (m_lockable)
@@ -165,7 +165,7 @@ namespace NorvoRo
             m_lockable = true;
             // If val is not one of the picker items, nothing is selected.
             m_picker.SelectedItem = val;  // Presume we're locking new features and show locked value
-            m_pickLoc.IsVisible = true;
+            m_lockBtn.IsVisible = true;
             // Called after m_lockable is set, because setLockState ignores a lock request on a
             // field that is not lockable.
             setLockState(initiallyLocked);
@@ -182,12 +182,12 @@ namespace NorvoRo
             if (m_lockable && locked)
             {
                 m_locked = true;
-                m_pickLoc.BackgroundColor = Color.FromHex("6060ff");
+                m_lockBtn.BackgroundColor = Color.FromHex("6060ff");
             }
             else
             {
                 m_locked = false;
-                m_pickLoc.BackgroundColor = Color.FromHex("c3c3c3");
+                m_lockBtn.BackgroundColor = Color.FromHex("c3c3c3");
             }
         }
 
