@@ -750,7 +750,7 @@ namespace NorvoRo
             // 4 after the spare. The text's own line count is used when it is larger. The result
             // is clamped to 2.5..30 and multiplied by FontSize*1.15. This value replaces the 80
             // set above.
-            m_editor.HeightRequest = ((double)lines) * m_editor.FontSize * 1.15;
+            m_editor.HeightRequest = lines * m_editor.FontSize * 1.15;
 
             if (isReadOnly)
             {

@@ -604,14 +604,14 @@ namespace NorvoRo
 					// The accuracy circle radius is capped at 2000 px, so a poor fix such as 999.9
 					// m at a high zoom does not draw an oversized circle.
 					if (pixels > 2000) pixels = 2000;
-					canvas.DrawCircle((float)px, (float)py, (float)pixels, fill);
+					canvas.DrawCircle(px, py, pixels, fill);
 
 					// and draw the location into it
-					canvas.DrawCircle((float)px, (float)py, 5, circleBorder);
+					canvas.DrawCircle(px, py, 5, circleBorder);
 					// The crosshair lines extend 2 px past the ring of radius crossSize.
-					canvas.DrawCircle((float)px, (float)py, crossSize, crossBorder);
-					canvas.DrawLine((float)(px - crossSize - 2), (float)py, (float)(px + crossSize + 2), (float)py, crossBorder);
-					canvas.DrawLine((float)px, (float)(py - crossSize - 2), (float)px, (float)(py + crossSize + 2), crossBorder);
+					canvas.DrawCircle(px, py, crossSize, crossBorder);
+					canvas.DrawLine(px - crossSize - 2, py, px + crossSize + 2, py, crossBorder);
+					canvas.DrawLine(px, py - crossSize - 2, px, py + crossSize + 2, crossBorder);
 				}
 			}
 		}

@@ -186,7 +186,7 @@ namespace NorvoRo
 
             SKPaint textPen = new SKPaint();
             textPen.Color = SKColors.Black;
-            textPen.TextSize = (float)(int)(13.0 * view.scaleFactor);
+            textPen.TextSize = (int)(13.0 * view.scaleFactor);
             textPen.TextAlign = SKTextAlign.Left;
             textPen.IsAntialias = true;
             SKPaint haloPen = textPen.Clone();

@@ -154,7 +154,7 @@ namespace NorvoRo
                             // corners for that reason.
                             view.scale(lon, lat, out xminview, out ymaxview);
                             view.scale(lon + tilelonspan, lat + tilelatspan, out xmaxview, out yminview);
-                            canvas.DrawRect((float)xminview, (float)yminview, (float)(xmaxview - xminview), (float)(ymaxview - yminview), paint);
+                            canvas.DrawRect(xminview, yminview, xmaxview - xminview, ymaxview - yminview, paint);
                         }
 
                         // Big tile content is drawn at every zoom level, even below scale 50 where
@@ -200,7 +200,7 @@ namespace NorvoRo
                         {
                             view.scale(lon, lat, out xminview, out ymaxview);
                             view.scale(lon + tilelonspan, lat + tilelatspan, out xmaxview, out yminview);
-                            canvas.DrawRect((float)xminview, (float)yminview, (float)(xmaxview - xminview), (float)(ymaxview - yminview), paint);                            
+                            canvas.DrawRect(xminview, yminview, xmaxview - xminview, ymaxview - yminview, paint);                            
 
                             drawTile(tileFileName, view, canvas);
                         }
@@ -252,7 +252,7 @@ namespace NorvoRo
             textPen.Color = SKColors.Black;
             // Text size is cut down to a whole number of pixels, e.g. scaleFactor 1.5 gives size
             // 24.
-            textPen.TextSize = (float)(int)(16.0 * view.scaleFactor);
+            textPen.TextSize = (int)(16.0 * view.scaleFactor);
             textPen.Style = SKPaintStyle.Fill;
             textPen.TextAlign = SKTextAlign.Center;
             textPen.Typeface = SKTypeface.FromFamilyName("Arial");
@@ -506,7 +506,7 @@ namespace NorvoRo
 
             textPen = new SKPaint();
             textPen.Color = SKColors.Black;
-            textPen.TextSize = (float)(int)(16.0 * view.scaleFactor);
+            textPen.TextSize = (int)(16.0 * view.scaleFactor);
             textPen.Style = (SKPaintStyle.Fill);
             textPen.TextAlign = (SKTextAlign.Center);
             textPen.Typeface = SKTypeface.FromFamilyName("Arial");
@@ -1037,9 +1037,7 @@ namespace NorvoRo
             }
 
             // The caller owns the reader and must close it, which also closes the stream.
-            var reader = new BinaryReader(fs, Encoding.ASCII);
-
-            return reader;
+            return new BinaryReader(fs, Encoding.ASCII);
         }
 
         /// <summary>
@@ -1178,8 +1176,7 @@ namespace NorvoRo
             // ilon = west corner of tile in tenths of degrees, offset by 180.
             // ilat = south corner of tile in tenths of degrees, offset by 90.
 
-            string path = System.IO.Path.Combine(m_dir, "t" + isize.ToString("00") + "_" + ilon.ToString("0000") + "_" + ilat.ToString("0000") + ".ovt");
-            return path;
+            return System.IO.Path.Combine(m_dir, "t" + isize.ToString("00") + "_" + ilon.ToString("0000") + "_" + ilat.ToString("0000") + ".ovt");
         }
 
         /// <summary>
@@ -1198,7 +1195,7 @@ namespace NorvoRo
             ll.lon = ((ti * 3) - 9000) / 10.0;
 
             // Latitude uses the same 9000 offset as longitude; it only needs to be positive.
-            ti = (int)((pt.lat * 10.0) + 9000.0) / 3; ;
+            ti = (int)((pt.lat * 10.0) + 9000.0) / 3;
             ll.lat = ((ti * 3) - 9000) / 10.0;
 
             return ll;
@@ -1217,10 +1214,10 @@ namespace NorvoRo
             // The 900 offset makes flooring work for negatives, e.g. lon -122.4 gives ti 259 and
             // corner -123.
             int ti = (int)(pt.lon + 900.0) / 3;
-            ll.lon = ((double)ti * 3) - 900;
+            ll.lon = (ti * 3) - 900;
 
             ti = (int)(pt.lat + 900.0) / 3;
-            ll.lat = ((double)ti * 3) - 900;
+            ll.lat = (ti * 3) - 900;
 
             return ll;
         }

@@ -134,8 +134,7 @@ namespace NorvoRo
                     }
                 }
 
-                int res = Convert.ToInt32(str);
-                return res;
+                return Convert.ToInt32(str);
             }
             catch (Exception)
             {
@@ -173,8 +172,7 @@ namespace NorvoRo
                     }
                 }
 
-                double res = Convert.ToDouble(str, CultureInfo.InvariantCulture);
-                return res;
+                return Convert.ToDouble(str, CultureInfo.InvariantCulture);
             }
             catch (Exception)
             {
@@ -346,9 +344,7 @@ namespace NorvoRo
                 // halflen 23, result 23 + 3 + 23 = 49.
                 int halflen = (name.Length / 2) - (xlen / 2);
 
-                string newName = name.Substring(0, halflen) + "..." + name.Substring(halflen + xlen);
-
-                return newName;
+                return name.Substring(0, halflen) + "..." + name.Substring(halflen + xlen);
             }
             else
             {
