@@ -60,7 +60,7 @@ namespace NorvoRo
 			// An empty GPS source is read as "GPS Off".
 			if (String.IsNullOrEmpty (si.gpsSource))
 			{
-				si.gpsSource = "GPS Off";
+				si.gpsSource = GpsController.NONE;
 			}
 			return si;
 		}

@@ -435,7 +435,7 @@ namespace NorvoRo
                             {
                                 while (true)
                                 {
-                                    var readBytes = file.Read(data, 0, 4096);
+                                    var readBytes = file.Read(data, 0, data.Length);
                                     if (readBytes == 0)
                                     {
                                         break;

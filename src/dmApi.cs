@@ -381,7 +381,7 @@ namespace NorvoRo
                                 qp.failCount++;
                                 ++failCount;
                                 // After two failed statuses the loop over this layer's queued pics
-                                // stops; a success at 366 sets the count back to zero.
+                                // stops; a later success sets the count back to zero.
                                 if( ++timeoutCount >= 2 ) { break; } 
                             }
 
