@@ -150,14 +150,15 @@ namespace NorvoRo.Tests
                 File.WriteAllText(Path.Combine(TestPhone.PhoneData, "device.cfg"), "{\"mid\":1,\"user\":\"demo\",\"pwd\":\"demo1234\",\"did\":3,\"gpsSource\":\"Device's Onboard GPS\"}");
             }, "NORVORO_GPS_FIXES=" + fixes);
             TestPhone.Do("tap btnGps.png");
-            TestPhone.Do("wait 2");
+            Assert.True(TestPhone.WaitFor(() => Ui(() => MainPage.Current.m_gps.hasFix(5, 0))));
             TestPhone.Do("tap btnDraw.png");
             TestPhone.Do("pick Poles");
             TestPhone.Do("tap btnDrawGpsTrace.png");
             foreach (string lat in new[] { "45.4182", "45.4184" })
             {
+                int before = edits(3).Count;
                 File.AppendAllText(fixes, lat + " -75.6950 70 3\n");
-                TestPhone.Do("wait 2.5");
+                Assert.True(TestPhone.WaitFor(() => edits(3).Count > before));
             }
             Assert.Contains("Tracing Poles: 2 points", TestPhone.Do("screen"));
             Assert.Equal(new[] { 45.4182, 45.4184 }, edits(3).Select(r => (double)r["geom"]["coords"][0][1]));

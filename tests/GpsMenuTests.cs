@@ -49,10 +49,9 @@ namespace NorvoRo.Tests
                 File.WriteAllText(Path.Combine(TestPhone.PhoneData, "device.cfg"), "{\"mid\":1,\"user\":\"demo\",\"pwd\":\"demo1234\",\"did\":3,\"gpsSource\":\"Device's Onboard GPS\"}");
             }, "NORVORO_GPS_FIXES=" + fixes);
             TestPhone.Do("tap btnGps.png");
-            TestPhone.Do("wait 3");
             GpsController gps = MainPage.Current.m_gps;
             Func<bool> fixInView = () => FeatureTests.Ui(() => MainPage.Current.m_view.GetExtents().Contains(new LatLon(gps.lat, gps.lon)));
-            Assert.True(FeatureTests.Ui(() => gps.following && gps.lat > 45.44));
+            Assert.True(TestPhone.WaitFor(() => FeatureTests.Ui(() => gps.following && gps.lat > 45.44)));
             Assert.True(fixInView());
 
             TestPhone.Do("pan 2000 0");
@@ -80,8 +79,7 @@ namespace NorvoRo.Tests
             try
             {
                 TestPhone.Do("tap btnGps.png");
-                TestPhone.Do("wait 1.5");
-                Assert.True(FeatureTests.Ui(() => MainPage.Current.m_gps.hasFix(5, 5)));
+                Assert.True(TestPhone.WaitFor(() => FeatureTests.Ui(() => MainPage.Current.m_gps.hasFix(5, 5))));
                 TestPhone.Do("tap btnMenu.png");
                 TestPhone.Do("tap \"GPS Setup\"");
                 TestPhone.Do("pick \"GPS Off\"");
@@ -102,8 +100,7 @@ namespace NorvoRo.Tests
             mainMenu("NORVORO_BT_GPS=Rx1=" + rx);
             TestPhone.Do("tap \"GPS Setup\"");
             TestPhone.Do("pick Rx1");
-            TestPhone.Do("wait 2.5");
-            Assert.Contains("Quality: Bluetooth GPS | Lat: 45.4110000 | Lon:-75.6910000", TestPhone.Do("screen"));
+            Assert.True(TestPhone.WaitFor(() => TestPhone.Do("screen").Contains("Quality: Bluetooth GPS | Lat: 45.4110000 | Lon:-75.6910000")));
             Assert.Equal("Rx1", (string)deviceCfg()["gpsSource"]);
         }
 
@@ -114,8 +111,7 @@ namespace NorvoRo.Tests
             mainMenu("NORVORO_RD=RD8100=" + rd);
             TestPhone.Do("tap \"Radio Detection Test\"");
             TestPhone.Do("pick RD8100");
-            TestPhone.Do("wait 4.5");
-            Assert.Contains("\nDepth 1.2m\n", TestPhone.Do("screen"));
+            Assert.True(TestPhone.WaitFor(() => TestPhone.Do("screen").Contains("\nDepth 1.2m\n")));
             TestPhone.Do("tap Close");
 
             File.AppendAllText(rd, "Depth 9.9m\n");

@@ -126,9 +126,9 @@ namespace NorvoRo.Tests
 
             CrossConnectivity.Offline = false;
             TestPhone.Do("pan 0 0");
-            TestPhone.Do("wait 1");
             Geom.WToZtp(Geom.LLToW(spot), 15, out tx, out ty, out px);
-            Assert.True(File.Exists(Path.Combine(osm, "Ba_15_" + tx + "_" + ty + ".png")));
+            string fetched = Path.Combine(osm, "Ba_15_" + tx + "_" + ty + ".png");
+            Assert.True(TestPhone.WaitFor(() => File.Exists(fetched)));
         }
 
         [Fact]
@@ -147,16 +147,14 @@ namespace NorvoRo.Tests
                 // The 3 degree tile is absent on the server: asked once for this view, again for a new one.
                 Assert.Equal(1, count(log, "getOsmTile&size=3.0"));
                 TestPhone.Do("pan 100 0");
-                TestPhone.Do("wait 0.5");
-                Assert.Equal(2, count(log, "getOsmTile&size=3.0"));
+                Assert.True(TestPhone.WaitFor(() => count(log, "getOsmTile&size=3.0") == 2));
                 Assert.Equal(1, count(log, "getOsmTile&size=0.3"));
 
                 // a view across the street tile edge at lon 14.7 asks for the tiles on both sides
                 FeatureTests.Ui(() => MainPage.Current.m_view.SetView(45.45, 14.7, 14));
                 TestPhone.Do("pan 0 0");
-                TestPhone.Do("wait 0.5");
-                Assert.Equal(1, count(log, "getOsmTile&size=0.3&lon=14.4&lat=45.3"));
-                Assert.Equal(1, count(log, "getOsmTile&size=0.3&lon=14.7&lat=45.3"));
+                Assert.True(TestPhone.WaitFor(() => count(log, "getOsmTile&size=0.3&lon=14.4&lat=45.3") == 1
+                    && count(log, "getOsmTile&size=0.3&lon=14.7&lat=45.3") == 1));
             }
             finally
             {

@@ -80,6 +80,19 @@ namespace NorvoRo.Tests
         }
 
         /// <summary>
+        /// Waits until done holds or ten seconds pass, so device lines and replies that a slow
+        /// machine delivers late still count; returns done's last answer.
+        /// </summary>
+        public static bool WaitFor(Func<bool> done)
+        {
+            for (int i = 0; i < 50 && !done(); i++)
+            {
+                Do("wait 0.2");
+            }
+            return done();
+        }
+
+        /// <summary>
         /// Writes device.cfg with the sample account and the given open map.
         /// </summary>
         public static void Account(int mid, string pwd = "demo1234")
